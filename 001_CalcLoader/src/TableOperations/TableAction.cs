@@ -1,0 +1,11 @@
+namespace CalcLoader.TableOperations;
+
+public enum TableAction
+{
+    None,
+    Created,
+    Updated,
+    Failed,
+    Disabled,
+    Deleted
+}

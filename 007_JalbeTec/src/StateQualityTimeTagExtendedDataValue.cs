@@ -1,0 +1,94 @@
+namespace JalbeTec;
+
+/*
+  STATE Q TIMETAG EXTENDED (Type ID # 52)
+
+   The STATE Q TIMETAG EXTENDED format is the combination of a value of a
+   state point, its associated quality and a time tag.
+
+   Bits    Meaning
+     80    TIME TAG
+   7 - 6   QS   (STATE)
+
+                         11 = 3 (Indeterminate)
+                         10 = 2 (OFF)
+                         01 = 1 (ON)
+                         00 = 0 (Between)
+
+   Bits   Meaning
+      6   Reserved
+      5   Reserved
+      4   CEB
+      3   FM
+      2   OV
+      1   BL
+      0   SB
+   7  - 0  QUALITY
+         7 - Invalid
+         6 - Questionable
+         5 - Test
+         4 - CEB
+         3 - FM
+         2 - OV
+         1 - BL
+         0 - SB
+    9 - 8  RESERVED
+   15 - 10 COS
+*/
+/// <summary>
+/// Represents an origination quality state data value with timestamp.
+/// </summary>
+/// <param name="name">Name of value.</param>
+public readonly struct StateQualityTimeTagExtendedDataValue(string name) : IDataValue<byte>
+{
+    /// <summary>
+    /// Name is fixed by the primary constructor; a default-constructed instance leaves it null.
+    /// </summary>
+    private readonly string m_name = name;
+
+    /// <summary>
+    /// Gets data type of the value.
+    /// </summary>
+    public DataType DataType => DataType.StateQTimeTagExtended;
+
+    /// <summary>
+    /// Gets name of the value.
+    /// </summary>
+    public string Name => m_name;
+
+    /// <summary>
+    /// Gets state value of the data point.
+    /// </summary>
+    public byte Value
+    {
+        // The state is taken from the top two bits of Flags, which the extended quality layout
+        // also uses for Invalid and Questionable. For example, 0x40 gives 1.
+        get => (byte)((byte)Flags >> 6);
+        // Value is derived from Flags, so an assignment is ignored.
+        init { }
+    }
+
+    /// <summary>
+    /// Gets or sets information quality flags.
+    /// </summary>
+    public required DataQuality Flags { get; init; } = DataQuality.Between;
+
+    /// <summary>
+    /// Gets or sets timestamp of value.
+    /// </summary>
+    public DateTime Timestamp { get; init; }
+
+    object IDataValue.Value
+    {
+        // Boxes the derived state byte.
+        get => Value;
+        init { }
+    }
+
+    ushort IDataValue.ChangeOfValue
+    {
+        // This type holds no change counter; zero is always reported.
+        get => 0;
+        init { }
+    }
+}
