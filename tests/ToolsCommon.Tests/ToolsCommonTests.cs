@@ -1,0 +1,83 @@
+using System.Xml.Linq;
+using Gemstone.Data;
+using ToolsCommon;
+
+namespace ToolsCommon.Tests;
+
+public class ToolsCommonTests : IDisposable
+{
+    private readonly string m_folder = Directory.CreateTempSubdirectory("toolscommon").FullName;
+
+    private sealed class HostSettings : IHostConsoleSettings, IHostDatabaseSettings
+    {
+        public string HostService { get; init; } = "openPDC";
+        public string DefaultInstallPath { get; init; } = "/nonexistent/default";
+        public string? InstallPathOverride { get; init; }
+        public string ConsolePath { get; init; } = "";
+        public string ConnectionString { get; init; } = "";
+        public string DataProviderString { get; init; } = "";
+    }
+
+    internal static string HostConsolePath()
+    {
+        DirectoryInfo? folder = new(AppContext.BaseDirectory);
+
+        while (folder is not null && !Directory.Exists(Path.Combine(folder.FullName, "stubs", "host")))
+            folder = folder.Parent;
+
+        return Path.Combine(folder!.FullName, "stubs", "host", "openPDCConsole.exe");
+    }
+
+    [Fact]
+    public void HostServiceResolvesInstallConsoleAndConfigPaths()
+    {
+        File.WriteAllText(Path.Combine(m_folder, "openPDCConsole.exe"), "");
+        HostSettings settings = new() { InstallPathOverride = m_folder, ConsolePath = "/missing/console.exe" };
+
+        Assert.Equal(m_folder, settings.GetInstallPath());
+        // A configured console that does not exist gives way to the one discovered in the install folder
+        Assert.Equal(Path.Combine(m_folder, "openPDCConsole.exe"), settings.GetConsolePath());
+        Assert.Equal(Path.Combine(m_folder, "openPDC.exe.config"), settings.GetConfigFilePath());
+
+        XDocument config = XDocument.Parse("<configuration><categorizedSettings><systemSettings>" +
+            "<add name=\"ConnectionString\" value=\"Data Source=x.db\" /><add name=\"Blank\" value=\" \" />" +
+            "</systemSettings></categorizedSettings></configuration>");
+
+        Assert.Equal("Data Source=x.db", HostService.ReadSystemSetting(config, "connectionstring"));
+        Assert.Null(HostService.ReadSystemSetting(config, "Blank"));
+    }
+
+    [Fact]
+    public void HostServiceConnectionOpensOverridesAndRequiresConfigFile()
+    {
+        string database = Path.Combine(m_folder, "host.db");
+        HostSettings settings = new()
+        {
+            InstallPathOverride = m_folder,
+            ConnectionString = $"Data Source={database}",
+            DataProviderString = "AssemblyName=System.Data.SQLite; ConnectionType=System.Data.SQLite.SQLiteConnection"
+        };
+
+        using (AdoDataConnection connection = HostServiceConnection.Open(settings))
+            Assert.Equal(DatabaseType.SQLite, connection.DatabaseType);
+
+        Assert.True(File.Exists(database));
+        Assert.Throws<InvalidOperationException>(() => HostServiceConnection.Open(new HostSettings { InstallPathOverride = m_folder }));
+    }
+
+    [Fact]
+    public void AdapterInitializerSendsInitCommandsToHostConsole()
+    {
+        string log = Path.Combine(m_folder, "console.log");
+        Environment.SetEnvironmentVariable("HOST_CONSOLE_LOG", log);
+        string[] adapters = [.. Enumerable.Range(1, 25).Select(index => $"CALC!A{index}")];
+
+        Assert.True(AdapterInitializer.InitializeAdapters(HostConsolePath(), "openPDC", adapters, 10));
+        Assert.Equal(adapters.Select(name => $"init {name}"), File.ReadAllLines(log));
+
+        Assert.False(AdapterInitializer.InitializeAdapters(Path.Combine(m_folder, "missing.exe"), "openPDC", adapters, 10));
+        Assert.True(AdapterInitializer.InitializeAdapters(HostConsolePath(), "openPDC", [], 10));
+    }
+
+    public void Dispose() => Directory.Delete(m_folder, true);
+}
