@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 using Gemstone.Data;
+using Tests.Shared;
 using ToolsCommon;
 
 namespace ToolsCommon.Tests;
@@ -16,16 +17,6 @@ public class ToolsCommonTests : IDisposable
         public string ConsolePath { get; init; } = "";
         public string ConnectionString { get; init; } = "";
         public string DataProviderString { get; init; } = "";
-    }
-
-    internal static string HostConsolePath()
-    {
-        DirectoryInfo? folder = new(AppContext.BaseDirectory);
-
-        while (folder is not null && !Directory.Exists(Path.Combine(folder.FullName, "stubs", "host")))
-            folder = folder.Parent;
-
-        return Path.Combine(folder!.FullName, "stubs", "host", "openPDCConsole.exe");
     }
 
     [Fact]
@@ -50,18 +41,16 @@ public class ToolsCommonTests : IDisposable
     [Fact]
     public void HostServiceConnectionOpensOverridesAndRequiresConfigFile()
     {
-        string database = Path.Combine(m_folder, "host.db");
         HostSettings settings = new()
         {
             InstallPathOverride = m_folder,
-            ConnectionString = $"Data Source={database}",
+            ConnectionString = Stands.CreateHostDatabase(Path.Combine(m_folder, "host.db")),
             DataProviderString = "AssemblyName=System.Data.SQLite; ConnectionType=System.Data.SQLite.SQLiteConnection"
         };
 
         using (AdoDataConnection connection = HostServiceConnection.Open(settings))
             Assert.Equal(DatabaseType.SQLite, connection.DatabaseType);
 
-        Assert.True(File.Exists(database));
         Assert.Throws<InvalidOperationException>(() => HostServiceConnection.Open(new HostSettings { InstallPathOverride = m_folder }));
     }
 
@@ -72,11 +61,11 @@ public class ToolsCommonTests : IDisposable
         Environment.SetEnvironmentVariable("HOST_CONSOLE_LOG", log);
         string[] adapters = [.. Enumerable.Range(1, 25).Select(index => $"CALC!A{index}")];
 
-        Assert.True(AdapterInitializer.InitializeAdapters(HostConsolePath(), "openPDC", adapters, 10));
+        Assert.True(AdapterInitializer.InitializeAdapters(Stands.HostConsolePath, "openPDC", adapters, 10));
         Assert.Equal(adapters.Select(name => $"init {name}"), File.ReadAllLines(log));
 
         Assert.False(AdapterInitializer.InitializeAdapters(Path.Combine(m_folder, "missing.exe"), "openPDC", adapters, 10));
-        Assert.True(AdapterInitializer.InitializeAdapters(HostConsolePath(), "openPDC", [], 10));
+        Assert.True(AdapterInitializer.InitializeAdapters(Stands.HostConsolePath, "openPDC", [], 10));
     }
 
     public void Dispose() => Directory.Delete(m_folder, true);
