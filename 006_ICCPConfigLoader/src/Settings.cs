@@ -8,6 +8,9 @@ public class Settings : IDefineSettings
 {
     private static dynamic? s_section;
 
+    // Carries the values bound into the section that DefineSettings set up
+    public Settings() => s_section?.Bind(this);
+
     // The name of the openPDC host service to use when connecting to configuration
     public string HostService { get; set; }
 

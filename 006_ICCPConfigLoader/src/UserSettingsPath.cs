@@ -19,7 +19,7 @@ public static class UserSettingsPath
     /// </summary>
     public static string GetINIPath()
     {
-        string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), VendorFolderName, Common.ApplicationName);
+        string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), VendorFolderName, Gemstone.Common.ApplicationName);
 
         // INI files found in the working directory are copied to seed the application data directory when they do not exist there yet:
         Directory.CreateDirectory(path);

@@ -41,7 +41,7 @@ CREATE TABLE SignalType(
 CREATE TABLE Device(
     ID INTEGER PRIMARY KEY AUTOINCREMENT,
     NodeID TEXT NOT NULL,
-    UniqueID TEXT NOT NULL,
+    UniqueID TEXT NOT NULL DEFAULT (lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-a' || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6)))),
     Acronym TEXT NOT NULL UNIQUE,
     Name TEXT NULL,
     IsConcentrator INTEGER NOT NULL DEFAULT 0,

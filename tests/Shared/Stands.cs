@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.Data.Sqlite;
 
 namespace Tests.Shared;
@@ -35,6 +36,28 @@ public static class Stands
         command.ExecuteNonQuery();
 
         return connectionString;
+    }
+
+    /// <summary>
+    /// Runs a loader program the way it is started, with its [System] settings written to the settings.ini of
+    /// its per-user folder under <paramref name="dataHome"/>, and returns its exit code and output.
+    /// </summary>
+    public static (int ExitCode, string Output) RunLoader(string assemblyPath, string dataHome, IDictionary<string, string> settings)
+    {
+        string name = Path.GetFileNameWithoutExtension(assemblyPath);
+        string iniFolder = Path.Combine(dataHome, "openPDC", name);
+        Directory.CreateDirectory(iniFolder);
+        File.WriteAllLines(Path.Combine(iniFolder, "settings.ini"), ["[System]", .. settings.Select(setting => $"{setting.Key} = {setting.Value}")]);
+
+        ProcessStartInfo startInfo = new("dotnet", $"\"{assemblyPath}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
+        startInfo.Environment["XDG_DATA_HOME"] = dataHome;
+
+        using Process process = Process.Start(startInfo)!;
+        Task<string> errors = process.StandardError.ReadToEndAsync();
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+
+        return (process.ExitCode, output + errors.Result);
     }
 
     public const string SQLiteProvider = "AssemblyName=Microsoft.Data.Sqlite; ConnectionType=Microsoft.Data.Sqlite.SqliteConnection";

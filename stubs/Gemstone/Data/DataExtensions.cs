@@ -1,0 +1,7 @@
+// Stand-in for the Gemstone library (not served by any registry): the namespace the models import.
+namespace Gemstone.Data.DataExtensions;
+
+/// <summary>
+/// Data extension functions; none are called yet, the class only gives the namespace a member.
+/// </summary>
+public static class DataExtensions;
