@@ -1,0 +1,85 @@
+// Stand-in for the Gemstone library (not served by any registry): only the members this project calls.
+using System.Collections.Concurrent;
+
+namespace Gemstone.Timeseries.Adapters;
+
+/// <summary>
+/// An adapter that the host hands the measurements it subscribes to and that publishes new ones.
+/// </summary>
+public interface IActionAdapter : IAdapter
+{
+    MeasurementKey[]? InputMeasurementKeys { get; }
+
+    IMeasurement[]? OutputMeasurements { get; }
+
+    /// <summary>Raised with each batch of measurements the adapter publishes.</summary>
+    event EventHandler<ICollection<IMeasurement>>? NewMeasurements;
+
+    /// <summary>Hands the adapter measurements; it keeps those it subscribes to.</summary>
+    void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurements);
+}
+
+/// <summary>
+/// The latest measurement of each input.
+/// </summary>
+public sealed class LatestMeasurementCache
+{
+    private readonly ConcurrentDictionary<MeasurementKey, IMeasurement> m_measurements = new();
+
+    /// <summary>The latest value of <paramref name="key"/>, NaN when there is none.</summary>
+    public double this[MeasurementKey key] => m_measurements.TryGetValue(key, out IMeasurement? measurement) ? measurement.Value : double.NaN;
+
+    public bool TryGetMeasurement(MeasurementKey key, out IMeasurement? measurement) => m_measurements.TryGetValue(key, out measurement);
+
+    internal void Update(IMeasurement measurement) => m_measurements[measurement.Key] = measurement;
+}
+
+/// <summary>
+/// Action adapter: keeps the latest value of each input it is handed and processes each new batch of inputs.
+/// With TrackLastPublishedOutputs=true it keeps the last measurement it published of each output.
+/// </summary>
+public abstract class ActionAdapterBase : AdapterBase, IActionAdapter
+{
+    private readonly ConcurrentDictionary<MeasurementKey, IMeasurement> m_lastPublishedOutputs = new();
+
+    public event EventHandler<ICollection<IMeasurement>>? NewMeasurements;
+
+    public LatestMeasurementCache LatestMeasurements { get; } = new();
+
+    public bool TrackLastPublishedOutputs { get; set; }
+
+    public IReadOnlyDictionary<MeasurementKey, IMeasurement> LastPublishedOutputs => m_lastPublishedOutputs;
+
+    public override void Initialize()
+    {
+        base.Initialize();
+
+        if (Settings.TryGetValue(nameof(TrackLastPublishedOutputs), out string? track))
+            TrackLastPublishedOutputs = bool.Parse(track);
+    }
+
+    public void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurements)
+    {
+        IMeasurement[] inputs = SelectInputs(measurements);
+
+        foreach (IMeasurement input in inputs)
+            LatestMeasurements.Update(input);
+
+        if (inputs.Length > 0)
+            ProcessMeasurements(inputs);
+    }
+
+    /// <summary>Processes a batch of new inputs, already in LatestMeasurements.</summary>
+    protected abstract void ProcessMeasurements(IMeasurement[] measurements);
+
+    protected void OnNewMeasurements(ICollection<IMeasurement> measurements)
+    {
+        if (TrackLastPublishedOutputs)
+        {
+            foreach (IMeasurement measurement in measurements)
+                m_lastPublishedOutputs[measurement.Key] = measurement;
+        }
+
+        NewMeasurements?.Invoke(this, measurements);
+    }
+}
