@@ -1,5 +1,6 @@
 -- Example rows for the SeldeRex host stand-in, in the form CalcLoader writes them: run after
 -- stubs/host/ConfigurationDb.sql on the same database. HistorianID 1 is PPA, SignalTypeID 1 ALOG and 2 DIGI.
+-- The manual-entry publisher's row ends with ScheduleInterval=1000 as CalcLoader's AdapterScheduleInterval appends it.
 INSERT INTO Measurement(SignalID, HistorianID, PointTag, SignalTypeID, SignalReference, Adder, Description, Enabled) VALUES
 ('00000000-0000-0000-0000-000000000001', 1, 'MW', 1, 'EX-AV1', 0, 'Measurement', 1),
 ('00000000-0000-0000-0000-000000000002', 1, 'MVAR', 1, 'EX-AV2', 0, 'Measurement', 1),

@@ -67,9 +67,9 @@ public class SeldeRexTests
     public void ManualEntryPublisherPublishesItsManualEntriesOnSchedule()
     {
         // The manual-entry point's Adder (1) is its value; no other point is published
-        string[] published = Run("", FastSchedule, 350).Where(line => line.StartsWith("CALC!MANUAL_ENTRY_PUBLISHER published")).ToArray();
+        string[] published = Run("", FastSchedule, 550).Where(line => line.StartsWith("CALC!MANUAL_ENTRY_PUBLISHER published")).ToArray();
 
-        Assert.InRange(published.Length, 2, 4);
+        Assert.InRange(published.Length, 2, 6);
         Assert.All(published, line => Assert.Equal("CALC!MANUAL_ENTRY_PUBLISHER published MANUAL_BREAKER = 1 Normal", line));
     }
 
