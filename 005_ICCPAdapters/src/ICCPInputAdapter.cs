@@ -617,25 +617,25 @@ namespace ICCPAdapters
             if (quality.HasFlag(DataQuality.TimestampInvalid))
                 flags |= MeasurementStateFlags.BadTime;
 
-            if (quality.HasFlag(DataQuality.Abnormal))
+            if (quality.HasFlag(DataQuality.NormalValAbnormal))
                 flags |= MeasurementStateFlags.BadData;
 
-            if (quality.HasFlag(DataQuality.Suspect))
+            if (quality.HasFlag(DataQuality.ValiditySuspect))
                 flags |= MeasurementStateFlags.SuspectData;
 
-            if (quality.HasFlag(DataQuality.Held))
+            if (quality.HasFlag(DataQuality.ValidityHeld))
                 flags |= MeasurementStateFlags.FlatlineAlarm;
 
-            if (quality.HasFlag(DataQuality.NotValid))
+            if (quality.HasFlag(DataQuality.ValidityNotValid))
                 flags |= MeasurementStateFlags.MeasurementError;
 
-            if (quality.HasFlag(DataQuality.Calculated))
+            if (quality.HasFlag(DataQuality.CurrSourceCalculated))
                 flags |= MeasurementStateFlags.CalculatedValue;
 
-            if (quality.HasFlag(DataQuality.Entered))
+            if (quality.HasFlag(DataQuality.CurrSourceEntered))
                 flags |= MeasurementStateFlags.UpSampled;
 
-            if (quality.HasFlag(DataQuality.Estimated))
+            if (quality.HasFlag(DataQuality.CurrSourceEstimated))
                 flags |= MeasurementStateFlags.DownSampled;
 
             DateTime timestamp = dataValue.Timestamp;

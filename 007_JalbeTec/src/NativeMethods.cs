@@ -46,6 +46,9 @@ internal delegate void ReceiveDataValueCallback([MarshalAs(UnmanagedType.I4)] Da
     ushort cov);
 
 [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
+internal delegate void LogMessageCallback(int logType, [MarshalAs(UnmanagedType.LPStr)] string message);
+
+[UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
 internal delegate void ReceiveMMSObjectNameCallback([MarshalAs(UnmanagedType.LPStr)] string dvName,
     byte scope,
     [MarshalAs(UnmanagedType.LPStr)] string domainName,

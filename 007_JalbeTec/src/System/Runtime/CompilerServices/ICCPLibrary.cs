@@ -11,15 +11,6 @@ using GSF.Reflection;
 using Microsoft.Win32;
 using Timer = System.Timers.Timer;
 
-namespace System.Runtime.CompilerServices
-{
-    /// <summary>
-    /// Reserved for compiler use.
-    /// </summary>
-    /// <exclude/>
-    internal static class IsExternalInit;
-}
-
 namespace JalbeTec
 {
     /// <summary>
@@ -527,10 +518,10 @@ namespace JalbeTec
                 // The namespace prefix is stripped to get the file name.
                 string fileName = resource;
 
-                // The prefix "JalbeTec." is 10 characters long, so the slice drops exactly that
+                // The prefix "JalbeTec." is 9 characters long, so the slice drops exactly that
                 // prefix.
                 if (fileName.StartsWith("JalbeTec."))
-                    fileName = fileName[10..];
+                    fileName = fileName[9..];
 
                 // If file doesn't exist in target directory, copy it
                 string targetFile = Path.Combine(targetPath, fileName);
