@@ -193,17 +193,11 @@ namespace GSF.TimeSeries.Adapters
             NewMeasurements?.Invoke(this, new EventArgs<ICollection<IMeasurement>>(measurements));
         }
 
-        protected void OnStatusMessage(MessageLevel level, string status, string? eventName = null)
-        {
-            Log.Publish(level, eventName ?? nameof(StatusMessage), status, "");
+        protected void OnStatusMessage(MessageLevel level, string status, string? eventName = null) =>
             StatusMessage?.Invoke(this, new EventArgs<string>(status));
-        }
 
-        protected void OnProcessException(MessageLevel level, Exception exception, string? eventName = null)
-        {
-            Log.Publish(level, eventName ?? nameof(ProcessException), exception.Message, exception.ToString());
+        protected void OnProcessException(MessageLevel level, Exception exception, string? eventName = null) =>
             ProcessException?.Invoke(this, new EventArgs<Exception>(exception));
-        }
 
         /// <summary>
         /// Selects measurements from the data source by an expression "FILTER Table WHERE condition", where the
