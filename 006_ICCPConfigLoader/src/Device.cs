@@ -1,10 +1,12 @@
 using Gemstone.Data.Model;
+using Gemstone.Expressions.Model;
 using System.ComponentModel.DataAnnotations;
 
 namespace ICCPConfigLoader;
 
 /// <summary>
-/// Row model for a device; the ICCP library adapter device is one of these.
+/// Row model for a device; the ICCP library adapter device is one of these. Gemstone expressions
+/// fill the device defaults from the loader's settings.
 /// </summary>
 public class Device
 {
@@ -26,9 +28,18 @@ public class Device
 
     public int? HistorianID { get; set; }
 
+    [DefaultValueExpression("Settings.DefaultAccessID")]
+    public int AccessID { get; set; }
+
     public int? ProtocolID { get; set; }
 
     public string? ConnectionString { get; set; }
+
+    [DefaultValueExpression("Settings.DefaultFramesPerSecond")]
+    public int FramesPerSecond { get; set; }
+
+    [DefaultValueExpression("Settings.DefaultMeasurementReportingInterval")]
+    public int MeasurementReportingInterval { get; set; }
 
     public bool Enabled { get; set; }
 }

@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using Microsoft.Data.Sqlite;
 using Tests.Shared;
 
 namespace DNP3ConfigLoader.Tests;
@@ -51,19 +50,7 @@ public class DNP3ConfigLoaderTests : IDisposable
     private string[] Report(string kind) =>
         File.ReadAllLines(Directory.GetFiles(Path.Combine(m_folder, "reports"), $"DNP3ConfigLoader_{kind}_*").Max()!);
 
-    private List<string> Query(string sql)
-    {
-        using SqliteConnection connection = new(m_settings["ConnectionString"]);
-        connection.Open();
-        using SqliteCommand command = new(sql, connection);
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<string> rows = [];
-
-        while (reader.Read())
-            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-
-        return rows;
-    }
+    private List<string> Query(string sql) => Stands.Query(m_settings["ConnectionString"], sql);
 
     [Fact]
     public void CIMExportBecomesDeviceCSVAndTagMaps()

@@ -1,6 +1,5 @@
 using System.Xml.Linq;
 using Gemstone.Threading;
-using Microsoft.Data.Sqlite;
 using Tests.Shared;
 
 namespace ICCPConfigLoader.Tests;
@@ -38,19 +37,7 @@ public class ICCPConfigLoaderTests : IDisposable
         return output;
     }
 
-    private List<string> Query(string sql)
-    {
-        using SqliteConnection connection = new(m_settings["ConnectionString"]);
-        connection.Open();
-        using SqliteCommand command = new(sql, connection);
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<string> rows = [];
-
-        while (reader.Read())
-            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-
-        return rows;
-    }
+    private List<string> Query(string sql) => Stands.Query(m_settings["ConnectionString"], sql);
 
     [Fact]
     public void TagMapBecomesDeviceAndMeasurements()
@@ -58,8 +45,8 @@ public class ICCPConfigLoaderTests : IDisposable
         string output = Run();
 
         Assert.Contains("undefined CSV data type \"WEIRD\"", output);
-        Assert.Equal(["EGRID-ICCP|AppName=JalbeTec; DataLossInterval=60|ICCP|1"],
-            Query("SELECT D.Acronym, D.ConnectionString, P.Acronym, D.Enabled FROM Device D JOIN Protocol P ON D.ProtocolID = P.ID"));
+        Assert.Equal(["EGRID-ICCP|AppName=JalbeTec; DataLossInterval=60|ICCP|1|0|1|50000"],
+            Query("SELECT D.Acronym, D.ConnectionString, P.Acronym, D.Enabled, D.AccessID, D.FramesPerSecond, D.MeasurementReportingInterval FROM Device D JOIN Protocol P ON D.ProtocolID = P.ID"));
         Assert.Equal([
             "XYZ_EGRID-ICCP-BUS1_MW:ALOG1|EGRID-ICCP-AV1|ICCP{BUS1_MW:Real}|EGRID-ICCP Real BUS1_MW in VMD scope -- ALOG 1|ALOG",
             "XYZ_EGRID-ICCP-BUS1_BRK:DIGI1|EGRID-ICCP-DV1|ICCP{Bus1/BUS1_BRK:StateQ}|EGRID-ICCP StateQ BUS1_BRK in Bus1 scope -- DIGI 1|DIGI",

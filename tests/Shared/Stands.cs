@@ -38,6 +38,21 @@ public static class Stands
         return connectionString;
     }
 
+    // Rows of a query, each as its column values joined by '|'
+    public static List<string> Query(string connectionString, string sql)
+    {
+        using SqliteConnection connection = new(connectionString);
+        connection.Open();
+        using SqliteCommand command = new(sql, connection);
+        using SqliteDataReader reader = command.ExecuteReader();
+        List<string> rows = [];
+
+        while (reader.Read())
+            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+
+        return rows;
+    }
+
     /// <summary>
     /// Runs a loader program the way it is started, with its [System] settings written to the settings.ini of
     /// its per-user folder under <paramref name="dataHome"/>, and returns its exit code and output.
