@@ -25,6 +25,8 @@ public enum SlotResolutionOutcome
 {
     Direct,
     RepeatableByOrder,
+    RepeatFanout,
+    RepeatFanoutCommutative,
     FallbackSingleUnknown,
     FallbackByDirection,
     FallbackByCSVOrder,

@@ -695,19 +695,18 @@ public static class Pass1
         int signalTypeID = processParameters.SignalTypeIDs[SignalTypeAcronym(layout.SignalType)];
 
         (Measurement? acc, TableAction action) = MeasurementOperations.GetOrCreate(
-            table:           processParameters.MeasurementTable,
+            measurementOps:  processParameters.MeasurementTable,
             deviceID:        owningDevice.ID,
             historianID:     owningDevice.HistorianID,
             signalTypeID:    signalTypeID,
             pointTag:        pointTag!,
-            alternateTag:    csvSlot.Mrid,
-            compositeSCADA:  csvSlot.CompositeID,
+            mrid:            csvSlot.Mrid,
+            compositeID:     csvSlot.CompositeID,
             signalReference: signalReference,
             description:     description,
             adder:           0.0D,
             multiplier:      1.0D,
-            bulkInsert:      processParameters.PendingMeasurementInserts,
-            createIfMissing: true);
+            pendingInserts:  processParameters.PendingMeasurementInserts);
 
         // On failure the GetOrCreate action is passed through, so the caller's counters follow
         // what the table layer reported.
@@ -792,19 +791,18 @@ public static class Pass1
         int signalTypeID = processParameters.SignalTypeIDs[SignalTypeAcronym(layout.SignalType)];
 
         (Measurement? targetMeasurement, TableAction action) = MeasurementOperations.GetOrCreate(
-            table:           processParameters.MeasurementTable,
+            measurementOps:  processParameters.MeasurementTable,
             deviceID:        owningDevice.ID,
             historianID:     owningDevice.HistorianID,
             signalTypeID:    signalTypeID,
             pointTag:        pointTag,
-            alternateTag:    csvSlot.Mrid,
-            compositeSCADA:  csvSlot.CompositeID,
+            mrid:            csvSlot.Mrid,
+            compositeID:     csvSlot.CompositeID,
             signalReference: signalReference,
             description:     description,
             adder:           0.0D,
             multiplier:      1.0D,
-            bulkInsert:      processParameters.PendingMeasurementInserts,
-            createIfMissing: true);
+            pendingInserts:  processParameters.PendingMeasurementInserts);
 
         if (targetMeasurement is null)
         {
@@ -857,19 +855,18 @@ public static class Pass1
         double adder = double.TryParse(csvSlot.ConstantValue, out double constant) ? constant : 0.0D;
 
         (Measurement? constantMeasurement, TableAction action) = MeasurementOperations.GetOrCreate(
-            table:           processParameters.MeasurementTable,
+            measurementOps:  processParameters.MeasurementTable,
             deviceID:        owningDevice.ID,
             historianID:     owningDevice.HistorianID,
             signalTypeID:    signalTypeID,
             pointTag:        pointTag,
-            alternateTag:    csvSlot.Mrid,
-            compositeSCADA:  string.Empty,    // constants have no CompositeID
+            mrid:            csvSlot.Mrid,
+            compositeID:     string.Empty,    // constants have no CompositeID
             signalReference: signalReference,
             description:     description,
             adder:           adder,
             multiplier:      1.0D,
-            bulkInsert:      processParameters.PendingMeasurementInserts,
-            createIfMissing: true);
+            pendingInserts:  processParameters.PendingMeasurementInserts);
 
         if (constantMeasurement is null)
         {

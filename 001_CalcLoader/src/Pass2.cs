@@ -1,7 +1,6 @@
 using CalcLoader.TableOperations;
 using SeldeRex;
 using Gemstone;
-using Gemstone.ADO.Data;
 using Gemstone.Numeric.EE;
 using Gemstone.Timeseries;
 using Gemstone.Timeseries.Adapters;
@@ -135,6 +134,10 @@ public static class Pass2
         int flushedMeasurements = MeasurementOperations.FlushPendingInserts(processParameters.Connection, processParameters.PendingMeasurementInserts);
         int flushedActionAdapters = CustomActionAdapterOperations.FlushPendingInserts(processParameters.Connection, processParameters.PendingActionAdapterInserts);
         int flushedFilterAdapters = CustomFilterAdapterOperations.FlushPendingInserts(processParameters.Connection, processParameters.PendingFilterAdapterInserts);
+
+        // Inserted rows hold no database ID, so the caches are reloaded for the disable steps to update the stored rows
+        CustomActionAdapterOperations.LoadAll(processParameters.CustomActionAdapterTable, processParameters.CustomActionAdapterByName);
+        CustomFilterAdapterOperations.LoadAll(processParameters.CustomFilterAdapterTable, processParameters.CustomFilterAdapterByName);
 
         // Zero is reported when the setting is off, so the summary line below is printed only when
         // the count is meaningful.

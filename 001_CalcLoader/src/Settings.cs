@@ -15,6 +15,9 @@ public class Settings : IDefineSettings, IHostDatabaseSettings, IHostServiceSett
     /// </summary>
     private static dynamic s_section;
 
+    // Carries the values bound into the section that DefineSettings set up
+    public Settings() => s_section?.Bind(this);
+
     public string HostService { get; set; }
     public string DefaultInstallPath { get; set; }
     public string InstallPathOverride { get; set; }
