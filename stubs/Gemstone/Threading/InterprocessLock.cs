@@ -17,6 +17,6 @@ public static class InterprocessLock
         using SHA256 hash = SHA256.Create();
         string hashedName = string.Concat(hash.ComputeHash(Encoding.UTF8.GetBytes(name)).Select(value => value.ToString("x2")));
 
-        return new Mutex(false, (globalLock ? "Global\\" : "Local\\") + hashedName);
+        return MonoNamedMutex.Share(new Mutex(false, (globalLock ? "Global\\" : "Local\\") + hashedName), hashedName);
     }
 }
