@@ -126,11 +126,12 @@ public sealed class ConfigEditorTests : IDisposable
         using ManualResetEventSlim exited = new();
         using ProcessRunner runner = new();
         runner.Exited += _ => exited.Set();
-        runner.Start("/bin/sleep", "60", m_folder);
+        // The shell waits on a child that keeps its output open
+        runner.Start("/bin/sh", "-c \"sleep 10; echo late\"", m_folder);
 
         runner.Kill();
 
-        Assert.True(exited.Wait(TimeSpan.FromSeconds(30)));
+        Assert.True(exited.Wait(TimeSpan.FromSeconds(8)));
         // The form disposes the runner when closing and again when disposed
         runner.Dispose();
     }
