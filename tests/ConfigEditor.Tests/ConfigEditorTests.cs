@@ -113,6 +113,8 @@ public sealed class ConfigEditorTests : IDisposable
         runner.ErrorReceived += line => lines.Enqueue("err " + line);
         runner.Exited += code => { exitCode = code; exited.Set(); };
 
+        // Without a synchronization context the lines are raised in order before the exit
+        SynchronizationContext.SetSynchronizationContext(null);
         runner.Start("/bin/sh", "-c \"pwd; echo failed >&2; exit 3\"", m_folder);
 
         Assert.True(exited.Wait(TimeSpan.FromSeconds(30)));

@@ -81,10 +81,10 @@ public class Settings
         Directory.CreateDirectory(ConfiguredINIPath);
         string settingsPath = Path.Combine(ConfiguredINIPath, SettingsFileName);
 
-        File.WriteAllText(Path.Combine(ConfiguredINIPath, DefaultsFileName), BuildINI(useDefaults: true).GenerateINIFileContents(INIGenerationOption | INIGenerationOption.Full, true));
+        File.WriteAllText(Path.Combine(ConfiguredINIPath, DefaultsFileName), BuildINI(useDefaults: true).GenerateINIFileContents(INIGenerationOption | INIGenerationOption.Full));
 
         if (!File.Exists(settingsPath) || (INIGenerationOption & (INIGenerationOption.TryOverwrite | INIGenerationOption.Full)) != 0)
-            File.WriteAllText(settingsPath, BuildINI(useDefaults: false).GenerateINIFileContents(INIGenerationOption, true));
+            File.WriteAllText(settingsPath, BuildINI(useDefaults: false).GenerateINIFileContents(INIGenerationOption));
     }
 
     // Flattens the settings into the "Section:Key" shape GenerateINIFileContents reads
