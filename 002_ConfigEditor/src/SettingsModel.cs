@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text;
 using System.Text.RegularExpressions;
 using static Gemstone.Configuration.SettingsSection;
@@ -222,8 +223,9 @@ public sealed partial class SettingsModel
         try
         {
             // A token that fails to parse yields the default value rather than an exception, so
-            // one bad override can't block loading.
-            return ParseTypedPrefixedValue(token).Value ?? GetDefaultFor(item.Type);
+            // one bad override can't block loading; a plain token is read as the setting's type.
+            object value = ParseTypedPrefixedValue(token).Value ?? GetDefaultFor(item.Type);
+            return item.Type.IsInstanceOfType(value) ? value : TypeDescriptor.GetConverter(item.Type).ConvertFromInvariantString(value.ToString());
         }
         catch
         {

@@ -192,8 +192,15 @@ public sealed class ConfigEditorTests : IDisposable
     [Fact]
     public void UnparsableOverrideFallsBackToTheDefault()
     {
-        WriteSettings("CommandDelayMilliseconds = [System.Int32]:soon");
+        WriteSettings("CommandDelayMilliseconds = [System.Int32]:soon", "FirstDay = later");
 
         Assert.Equal<object>(1000, Item(SettingsModel.Load(m_folder), "CommandDelayMilliseconds").CurrentValue);
+        Assert.Equal<object>(DayOfWeek.Monday, Item(SettingsModel.Load(m_folder), "FirstDay").CurrentValue);
+
+        // A plain value is read as the setting's type
+        WriteSettings("CommandDelayMilliseconds = 250", "FirstDay = Friday");
+
+        Assert.Equal<object>(250, Item(SettingsModel.Load(m_folder), "CommandDelayMilliseconds").CurrentValue);
+        Assert.Equal<object>(DayOfWeek.Friday, Item(SettingsModel.Load(m_folder), "FirstDay").CurrentValue);
     }
 }
