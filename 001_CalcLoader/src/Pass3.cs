@@ -65,13 +65,8 @@ public static partial class Pass3
 
         int orphanCount = orphanActions.Count + orphanFilters.Count;
 
-        if (orphanCount == 0)
-        {
-            Console.WriteLine("    No orphan CALC! adapters found.");
-            return [];
-        }
-
-        Console.WriteLine($"    Orphan adapters detected: {orphanCount:N0} (action={orphanActions.Count:N0}, filter={orphanFilters.Count:N0})");
+        // With no orphan adapter the steps below find nothing, and the constants are still reconciled
+        Console.WriteLine(orphanCount == 0 ? "    No orphan CALC! adapters found." : $"    Orphan adapters detected: {orphanCount:N0} (action={orphanActions.Count:N0}, filter={orphanFilters.Count:N0})");
 
         // Pre-compute: which measurements are touched by the orphans?
         // We need to preserve any measurement that is also referenced by a surviving CALC! adapter.

@@ -150,8 +150,17 @@ public class CalcLoaderTests : IDisposable
         Assert.Equal(["1|4"], Query("SELECT Enabled, count(*) FROM Measurement WHERE AlternateTag IN (@p0, @p1, @p2, @p3) GROUP BY Enabled", "m-mva", "m-kv138", "m-mva2", "me-1"));
 
         string action = mode switch { "Leave" => "None", "Disable" => "Disabled", _ => "Deleted" };
-        Assert.Equal(["constant|m-kv230|" + action, "manual entry|me-2|" + action], Report("Orphans").Skip(1).Select(line => string.Join("|", line.Split(',').Where((_, index) => index is 0 or 2 or 4))));
+        Assert.Equal(["constant|m-kv230|" + action, "manual entry|me-2|" + action], Orphans());
+
+        // With every calc back, one constant slot becomes a DNP3 point: its constant is the only orphan
+        WriteCalcs(MVA, MaskingAVR, [.. ConstantKV.Select(line => line.Replace("m-kv138,NORTH LINE7 KV A002,,138", "m-kv,NORTH BUS1 KV A002,NORTH.BUS1.KV,"))], constantKV230);
+        Run();
+
+        Assert.Equal(mode == "Delete" ? [] : [enabled], Query("SELECT Enabled FROM Measurement WHERE AlternateTag = @p0", "m-kv138"));
+        Assert.Contains("constant|m-kv138|" + action, Orphans());
     }
+
+    private IEnumerable<string> Orphans() => Report("Orphans").Skip(1).Select(line => string.Join("|", line.Split(',').Where((_, index) => index is 0 or 2 or 4)));
 
     [Fact]
     public void ManualEntriesBecomeDigitalMeasurementsUnlessThePointExists()
