@@ -18,7 +18,7 @@ public enum EvaluationMode
 /// Base of the SCADA calcs, action adapters that the host runs from CalcLoader's CustomActionAdapter rows. Inputs
 /// are read by position: InputMeasurementKeys in the order CalcLoader writes them, which is the layout's Input
 /// slots in CIM-slot order, and the result goes to the first output. Besides the base adapter settings the
-/// connection string may give EvaluationMode and ScheduleInterval (milliseconds).
+/// connection string may give EvaluationMode and ScheduleInterval (milliseconds) that the calc does not set itself.
 /// </summary>
 public abstract class SCADACalcBase : ActionAdapterBase, ISCADACalc
 {
@@ -47,10 +47,11 @@ public abstract class SCADACalcBase : ActionAdapterBase, ISCADACalc
     {
         base.Initialize();
 
-        if (Settings.TryGetValue(nameof(EvaluationMode), out string? evaluationMode))
+        // The connection string fills only what the calc left unset before this initialization
+        if (EvaluationMode == default && Settings.TryGetValue(nameof(EvaluationMode), out string? evaluationMode))
             EvaluationMode = Enum.Parse<EvaluationMode>(evaluationMode, true);
 
-        if (Settings.TryGetValue(nameof(ScheduleInterval), out string? scheduleInterval))
+        if (ScheduleInterval == 0 && Settings.TryGetValue(nameof(ScheduleInterval), out string? scheduleInterval))
             ScheduleInterval = int.Parse(scheduleInterval);
 
         ValidateArgumentLayout();

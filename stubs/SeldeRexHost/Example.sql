@@ -1,6 +1,5 @@
 -- Example rows for the SeldeRex host stand-in, in the form CalcLoader writes them: run after
 -- stubs/host/ConfigurationDb.sql on the same database. HistorianID 1 is PPA, SignalTypeID 1 ALOG and 2 DIGI.
--- The manual-entry publisher's row ends with ScheduleInterval=1000 as CalcLoader's AdapterScheduleInterval appends it.
 INSERT INTO Measurement(SignalID, HistorianID, PointTag, SignalTypeID, SignalReference, Adder, Description, Enabled) VALUES
 ('00000000-0000-0000-0000-000000000001', 1, 'MW', 1, 'EX-AV1', 0, 'Measurement', 1),
 ('00000000-0000-0000-0000-000000000002', 1, 'MVAR', 1, 'EX-AV2', 0, 'Measurement', 1),
@@ -30,4 +29,4 @@ INSERT INTO CustomActionAdapter(NodeID, AdapterName, AssemblyName, TypeName, Con
 ('c6f451cb-3935-4354-ad57-cf1d414297a3', 'CALC!CMAVPS!1', 'SeldeRex.dll', 'SeldeRex.MaskingAVR',
  'InputMeasurementKeys={00000000-0000-0000-0000-000000000008;00000000-0000-0000-0000-000000000009}; OutputMeasurements={00000000-0000-0000-0000-000000000014}; LagTime=1200; LeadTime=1200; TrackLastPublishedOutputs=True; UseLocalClockAsRealTime=true', 1),
 ('c6f451cb-3935-4354-ad57-cf1d414297a3', 'CALC!MANUAL_ENTRY_PUBLISHER', 'SeldeRex.dll', 'SeldeRex.ManualEntryPublisher',
- 'OutputMeasurements={FILTER ActiveMeasurements WHERE Description LIKE ''% manual-entry %''}; EvaluationMode=Scheduled; ScheduleInterval=60000; UseLocalClockAsRealTime=true; LagTime=1200; LeadTime=1200; TrackLastPublishedOutputs=True; ScheduleInterval=1000', 1);
+ 'OutputMeasurements={FILTER ActiveMeasurements WHERE Description LIKE ''% manual-entry %''}; EvaluationMode=Scheduled; ScheduleInterval=60000; UseLocalClockAsRealTime=true; LagTime=1200; LeadTime=1200; TrackLastPublishedOutputs=True', 1);

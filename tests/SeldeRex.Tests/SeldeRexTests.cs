@@ -8,18 +8,24 @@ namespace SeldeRex.Tests;
 // Runs the adapters as the host stand-in does, from the README's example rows (stubs/SeldeRexHost/Example.sql)
 public class SeldeRexTests
 {
-    private const string FastSchedule = "UPDATE CustomActionAdapter SET ConnectionString = REPLACE(ConnectionString, 'ScheduleInterval=1000', 'ScheduleInterval=100');";
+    // Adds an adapter row: name, assembly, type and connection string as @p0 to @p3
+    private const string AdapterRow = "INSERT INTO CustomActionAdapter(NodeID, AdapterName, AssemblyName, TypeName, ConnectionString, Enabled) SELECT ID, @p0, @p1, @p2, @p3, 1 FROM Node;";
 
-    // Starts the host on the example database plus extraSql, publishes "TAG=VALUE ..." values, lets the adapters
-    // run for runMilliseconds and returns what the host printed
-    private static string[] Run(string values, string extraSql = "", int runMilliseconds = 0)
+    // Starts the host on the example database plus extraSql with its values as @p0, @p1, ..., publishes
+    // "TAG=VALUE ..." values, lets the adapters run for runMilliseconds and returns what the host printed
+    private static string[] Run(string values, int runMilliseconds = 0, string extraSql = "", params string[] sqlValues)
     {
         string path = Path.Combine(Path.GetTempPath(), $"selderex-{Guid.NewGuid():N}.db");
 
         using (SqliteConnection connection = new(Stands.CreateHostDatabase(path)))
         {
             connection.Open();
-            new SqliteCommand(File.ReadAllText(Path.Combine(Stands.RepoRoot, "stubs", "SeldeRexHost", "Example.sql")) + extraSql, connection).ExecuteNonQuery();
+            SqliteCommand command = new(File.ReadAllText(Path.Combine(Stands.RepoRoot, "stubs", "SeldeRexHost", "Example.sql")) + extraSql, connection);
+
+            for (int i = 0; i < sqlValues.Length; i++)
+                command.Parameters.AddWithValue($"@p{i}", sqlValues[i]);
+
+            command.ExecuteNonQuery();
         }
 
         ConcurrentQueue<string> lines = new();
@@ -35,11 +41,6 @@ public class SeldeRexTests
 
         return [.. lines];
     }
-
-    private static string AdapterRow(string name, string typeName, string connectionString) => $"""
-        INSERT INTO CustomActionAdapter(NodeID, AdapterName, AssemblyName, TypeName, ConnectionString, Enabled)
-        VALUES('c6f451cb-3935-4354-ad57-cf1d414297a3', '{name}', 'SeldeRex.dll', 'SeldeRex.{typeName}', '{connectionString}', 1);
-        """;
 
     [Theory]
     [InlineData("CALC!MVA!1 published CALC_MVA = 5 Normal", "MW=3 MVAR=4")]
@@ -66,17 +67,19 @@ public class SeldeRexTests
     [Fact]
     public void ManualEntryPublisherPublishesItsManualEntriesOnSchedule()
     {
-        // The manual-entry point's Adder (1) is its value; no other point is published
-        string[] published = Run("", FastSchedule, 550).Where(line => line.StartsWith("CALC!MANUAL_ENTRY_PUBLISHER published")).ToArray();
+        // Its own schedule wins over the connection string's; the first tick is brought forward to its start
+        string[] published = Run("", 550, "UPDATE CustomActionAdapter SET AssemblyName = @p0, TypeName = @p1, ConnectionString = ConnectionString || @p2 WHERE AdapterName = @p3",
+            "SeldeRex.Tests.dll", typeof(ManualEntryPublisherTickingAtStart).FullName!, "; EvaluationMode=OnInput; ScheduleInterval=100", "CALC!MANUAL_ENTRY_PUBLISHER")
+            .Where(line => line.StartsWith("CALC!MANUAL_ENTRY_PUBLISHER published")).ToArray();
 
-        Assert.InRange(published.Length, 2, 6);
-        Assert.All(published, line => Assert.Equal("CALC!MANUAL_ENTRY_PUBLISHER published MANUAL_BREAKER = 1 Normal", line));
+        // The manual-entry point's Adder (1) is its value; no other point is published
+        Assert.Equal(["CALC!MANUAL_ENTRY_PUBLISHER published MANUAL_BREAKER = 1 Normal"], published);
     }
 
     [Fact]
     public void ManualEntryPublisherRefusesAnOutputThatIsNotAManualEntry() =>
         Assert.Contains("CALC!MANUAL2 failed to start: Output measurement 'PPA:9' is not marked as a manual entry — metadata Description must contain ' manual-entry '.",
-            Run("", AdapterRow("CALC!MANUAL2", "ManualEntryPublisher", "OutputMeasurements={00000000-0000-0000-0000-000000000009}")));
+            Run("", 0, AdapterRow, "CALC!MANUAL2", "SeldeRex.dll", "SeldeRex.ManualEntryPublisher", "OutputMeasurements={00000000-0000-0000-0000-000000000009}"));
 
     [Fact]
     public void EachCalcExposesItsLayoutToDiscoveryAndValidation()
@@ -91,6 +94,19 @@ public class SeldeRexTests
 
         // Dry-run Initialize refuses a row whose inputs do not fill the layout
         Assert.Contains("CALC!MVA!2 failed to start: 3 input(s) and 0 output(s) do not fit the layout of 2 input and 1 output slot(s).",
-            Run("", AdapterRow("CALC!MVA!2", "ElectricMvaFromMwAndMvar", "InputMeasurementKeys={00000000-0000-0000-0000-000000000001;00000000-0000-0000-0000-000000000002;00000000-0000-0000-0000-000000000010}")));
+            Run("", 0, AdapterRow, "CALC!MVA!2", "SeldeRex.dll", "SeldeRex.ElectricMvaFromMwAndMvar", "InputMeasurementKeys={00000000-0000-0000-0000-000000000001;00000000-0000-0000-0000-000000000002;00000000-0000-0000-0000-000000000010}"));
+    }
+}
+
+// The manual-entry publisher as the host loads it, with the first tick of its schedule run at its start when it runs
+// scheduled, as its one-minute schedule is not waited for in a test
+public class ManualEntryPublisherTickingAtStart : ManualEntryPublisher
+{
+    public override void Start()
+    {
+        base.Start();
+
+        if (EvaluationMode == EvaluationMode.Scheduled)
+            OnProcessScheduledEvent();
     }
 }
