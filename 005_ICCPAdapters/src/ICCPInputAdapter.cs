@@ -612,30 +612,30 @@ namespace ICCPAdapters
             DataQuality quality = dataValue.Flags;
             MeasurementStateFlags flags = MeasurementStateFlags.Normal;
 
-            // Each quality bit maps independently, so one value can carry several state flags at
-            // once.
+            // Each quality field maps independently, so one value can carry several state flags at
+            // once; the two-bit validity and current source fields are masked and then compared.
             if (quality.HasFlag(DataQuality.TimestampInvalid))
                 flags |= MeasurementStateFlags.BadTime;
 
             if (quality.HasFlag(DataQuality.NormalValAbnormal))
                 flags |= MeasurementStateFlags.BadData;
 
-            if (quality.HasFlag(DataQuality.ValiditySuspect))
+            if ((quality & DataQuality.ValidityMask) == DataQuality.ValiditySuspect)
                 flags |= MeasurementStateFlags.SuspectData;
 
-            if (quality.HasFlag(DataQuality.ValidityHeld))
+            if ((quality & DataQuality.ValidityMask) == DataQuality.ValidityHeld)
                 flags |= MeasurementStateFlags.FlatlineAlarm;
 
-            if (quality.HasFlag(DataQuality.ValidityNotValid))
+            if ((quality & DataQuality.ValidityMask) == DataQuality.ValidityNotValid)
                 flags |= MeasurementStateFlags.MeasurementError;
 
-            if (quality.HasFlag(DataQuality.CurrSourceCalculated))
+            if ((quality & DataQuality.CurrSourceMask) == DataQuality.CurrSourceCalculated)
                 flags |= MeasurementStateFlags.CalculatedValue;
 
-            if (quality.HasFlag(DataQuality.CurrSourceEntered))
+            if ((quality & DataQuality.CurrSourceMask) == DataQuality.CurrSourceEntered)
                 flags |= MeasurementStateFlags.UpSampled;
 
-            if (quality.HasFlag(DataQuality.CurrSourceEstimated))
+            if ((quality & DataQuality.CurrSourceMask) == DataQuality.CurrSourceEstimated)
                 flags |= MeasurementStateFlags.DownSampled;
 
             DateTime timestamp = dataValue.Timestamp;

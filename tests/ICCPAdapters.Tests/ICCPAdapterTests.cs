@@ -205,10 +205,7 @@ public class ICCPAdapterTests : IDisposable
 
         // Quality by position: good, suspect, abnormal, calculated, time stamp invalid, held, not valid, entered, estimated
         MeasurementStateFlags[] flags = m_measurements.Take(9).Select(measurement => measurement.StateFlags).ToArray();
-        Assert.Equal([Normal, SuspectData, BadData, CalculatedValue, BadTime, FlatlineAlarm], flags.Take(6));
-        Assert.True(flags[6].HasFlag(MeasurementError));
-        Assert.Equal(UpSampled, flags[7]);
-        Assert.True(flags[8].HasFlag(DownSampled));
+        Assert.Equal([Normal, SuspectData, BadData, CalculatedValue, BadTime, FlatlineAlarm, MeasurementError, UpSampled, DownSampled], flags);
     }
 
     [Fact]
