@@ -114,7 +114,7 @@ public static class CIMExportProcessor
             writer.WriteLine("Name,Substation,Connection,TagMapFileName");
 
             foreach (CIMDevice cimDevice in cimDevices.Values)
-                writer.WriteLine($"{cimDevice.Name},{cimDevice.Substation},{cimDevice.Connection},{cimDevice.TagMapFileName}");
+                writer.WriteLine($"{Common.EscapeCSVField(cimDevice.Name)},{Common.EscapeCSVField(cimDevice.Substation)},{Common.EscapeCSVField(cimDevice.Connection)},{Common.EscapeCSVField(cimDevice.TagMapFileName)}");
         }
 
         // Create tag maps
@@ -196,7 +196,7 @@ public static class CIMExportProcessor
                 string pointInvertXBit = pointRow.GetValueOrDefault("InvertXBit", "FALSE")?.Trim() ?? "";
                 pointInvertXBit = string.IsNullOrEmpty(pointInvertXBit) ? "FALSE" : pointInvertXBit;
 
-                writer.WriteLine($"{dnpMapType},{pointAddress},{pointName},{pointAlternateTag},{pointScale},{pointOffset},{pointNegate},{pointConcatenate},{pointInvertSBit},{pointInvertXBit}");
+                writer.WriteLine($"{dnpMapType},{pointAddress},{Common.EscapeCSVField(pointName)},{Common.EscapeCSVField(pointAlternateTag)},{pointScale},{pointOffset},{pointNegate},{pointConcatenate},{pointInvertSBit},{pointInvertXBit}");
             }
 
             deviceCount++;

@@ -222,7 +222,7 @@ public static class DeviceCSVProcessor
         // Process points from tag map CSV
         string tagMapPath = deviceInfo.TagMapFileName;
 
-        Dictionary<string, List<IndexMapping>> mapSections = new();
+        Dictionary<string, List<IndexMapping>> mapSections = new(s_mapTypes.Comparer);
 
         // Create separate mapping sets by type for each section
         foreach (string? mapType in s_mapTypes.Keys)

@@ -55,11 +55,15 @@ public class DNP3ConfigLoaderTests : IDisposable
     [Fact]
     public void CIMExportBecomesDeviceCSVAndTagMaps()
     {
+        // A substation holding a comma is quoted, so the device keeps its host and its measurements
+        WriteCIM([.. new[] { NorthMW, NorthSW, NorthCount, SouthKV, SouthBreaker }.Select(row => row.Replace("North Sub", "\"Quebec, North\""))]);
         string output = Run();
 
+        Assert.Equal(["RTU_A-DNP3|Quebec, North|2"], Query("SELECT D.Acronym, D.Name, count(*) FROM Device D JOIN Measurement M ON M.DeviceID = D.ID WHERE D.Acronym = 'RTU_A-DNP3'"));
+        Assert.Equal("10.1.1.5", XDocument.Load(PathOf("out", "RTU_A-DNP3-config.xml")).Root!.Elements().First().Value);
         Assert.Contains("1 CIM row(s) skipped -- unsupported Telemetry Type(s): accumulator", output);
         Assert.Equal(["Name,Substation,Connection,TagMapFileName",
-            $"RTU_A,North Sub,10.1.1.5:20000,{PathOf("tagmaps", "RTU_A-tagmap.csv")}",
+            $"RTU_A,\"Quebec, North\",10.1.1.5:20000,{PathOf("tagmaps", "RTU_A-tagmap.csv")}",
             $"RTU_B,RTU_B,10.1.2.6:20000,{PathOf("tagmaps", "RTU_B-tagmap.csv")}"], File.ReadAllLines(m_settings["DeviceCSVFilePath"]));
         Assert.Equal(["MapType,DNPIndex,TagName,AlternateTag,Scale,Offset,Negate,Concatenate,InvertSBit,InvertXBit",
             "analog,0,NORTH_MW,NORTH.LD.TX1.MW,2.5,1.0,TRUE,FALSE,FALSE,FALSE",
@@ -102,6 +106,12 @@ public class DNP3ConfigLoaderTests : IDisposable
         XElement mapping = XDocument.Load(PathOf("out", "RTU_B-DNP3-mapping.xml")).Root!;
         Assert.Equal(Query("SELECT 'binary:3:PPA:' || PointID FROM Measurement WHERE PointTag = 'SOUTH_BRK!LOW' UNION ALL SELECT 'binary:4:PPA:' || PointID FROM Measurement WHERE PointTag = 'SOUTH_BRK!HIGH' UNION ALL SELECT 'analog:1:PPA:' || PointID FROM Measurement WHERE PointTag = 'SOUTH_KV'"),
             mapping.Elements().SelectMany(map => map.Elements("Mapping").Select(entry => $"{map.Name.LocalName[..^3]}:{entry.Element("dnpIndex")!.Value}:{entry.Element("tsfSource")!.Value}:{entry.Element("tsfId")!.Value}")));
+
+        // A hand-made tag map may name its map types in any case
+        m_settings["CIMExportFilePath"] = "";
+        File.WriteAllText(PathOf("tagmaps", "RTU_B-tagmap.csv"), File.ReadAllText(PathOf("tagmaps", "RTU_B-tagmap.csv")).Replace("analog,", "Analog,").Replace("binary,", "Binary,"));
+        Run();
+        Assert.Equal(mapping.ToString(), XDocument.Load(PathOf("out", "RTU_B-DNP3-mapping.xml")).Root!.ToString());
     }
 
     [Fact]
