@@ -18,7 +18,7 @@ public sealed class ConsoleSettings
     public string? BackColor { get; set; } = "Black";
     public string? ForeColor { get; set; } = "White";
     public string? OutputForeColor { get; set; } = "White";
-    public string? ErrorForeColor { get; set; } = "Red";
+    public string? ErrorForeColor { get; set; }
 
     public bool WordWrap { get; set; }
     public string FontFamily { get; set; } = "Courier New";

@@ -2,8 +2,8 @@
 // host's part and no more. It reads the enabled CustomFilterAdapter and CustomActionAdapter rows and the
 // ActiveMeasurement view from a configuration database made from stubs/host/ConfigurationDb.sql, creates each
 // adapter from its AssemblyName and TypeName, sets Name, DataSource and ConnectionString, initializes and starts
-// it, routes the values it is given by point tag through the filters and then to the action adapters, and prints
-// what the adapters publish with each measurement's Adder and Multiplier applied.
+// it, routes the values it is given by point tag to the action adapters, and prints what they publish with each
+// measurement's Adder and Multiplier applied.
 using System.Data;
 using System.Globalization;
 using System.Reflection;
@@ -72,7 +72,7 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>
-    /// Routes the values, by point tag and stamped now, through the filter adapters and then to the action adapters.
+    /// Routes the values, by point tag and stamped now, to the action adapters.
     /// </summary>
     public void Publish(IEnumerable<(string PointTag, double Value)> values)
     {
@@ -81,9 +81,6 @@ public sealed class Host : IDisposable
             DataRow row = m_byPointTag.TryGetValue(value.PointTag, out DataRow? found) ? found : throw new ArgumentException($"No active measurement has point tag \"{value.PointTag}\".");
             return (IMeasurement)new Measurement { Key = MeasurementKey.LookUpOrCreate(Guid.Parse(row["SignalID"].ToString()!), row["ID"].ToString()!), Value = value.Value, Timestamp = DateTime.UtcNow.Ticks };
         }).ToList();
-
-        foreach (FilterAdapterBase filterAdapter in m_adapters.OfType<FilterAdapterBase>())
-            filterAdapter.HandleNewMeasurements(measurements);
 
         foreach (IActionAdapter actionAdapter in m_adapters.OfType<IActionAdapter>())
             actionAdapter.QueueMeasurementsForProcessing(measurements);

@@ -2,6 +2,6 @@
 namespace Gemstone.Data.DataExtensions;
 
 /// <summary>
-/// Data extension functions; none are called yet, the class only gives the namespace a member.
+/// The namespace the models import: nothing in it is called, the class only gives the namespace a member.
 /// </summary>
 public static class DataExtensions;

@@ -36,27 +36,12 @@ public sealed class LatestMeasurementCache
 
 /// <summary>
 /// Action adapter: keeps the latest value of each input it is handed and processes each new batch of inputs.
-/// With TrackLastPublishedOutputs=true it keeps the last measurement it published of each output.
 /// </summary>
 public abstract class ActionAdapterBase : AdapterBase, IActionAdapter
 {
-    private readonly ConcurrentDictionary<MeasurementKey, IMeasurement> m_lastPublishedOutputs = new();
-
     public event EventHandler<ICollection<IMeasurement>>? NewMeasurements;
 
     public LatestMeasurementCache LatestMeasurements { get; } = new();
-
-    public bool TrackLastPublishedOutputs { get; set; }
-
-    public IReadOnlyDictionary<MeasurementKey, IMeasurement> LastPublishedOutputs => m_lastPublishedOutputs;
-
-    public override void Initialize()
-    {
-        base.Initialize();
-
-        if (Settings.TryGetValue(nameof(TrackLastPublishedOutputs), out string? track))
-            TrackLastPublishedOutputs = bool.Parse(track);
-    }
 
     public void QueueMeasurementsForProcessing(IEnumerable<IMeasurement> measurements)
     {
@@ -72,14 +57,5 @@ public abstract class ActionAdapterBase : AdapterBase, IActionAdapter
     /// <summary>Processes a batch of new inputs, already in LatestMeasurements.</summary>
     protected abstract void ProcessMeasurements(IMeasurement[] measurements);
 
-    protected void OnNewMeasurements(ICollection<IMeasurement> measurements)
-    {
-        if (TrackLastPublishedOutputs)
-        {
-            foreach (IMeasurement measurement in measurements)
-                m_lastPublishedOutputs[measurement.Key] = measurement;
-        }
-
-        NewMeasurements?.Invoke(this, measurements);
-    }
+    protected void OnNewMeasurements(ICollection<IMeasurement> measurements) => NewMeasurements?.Invoke(this, measurements);
 }
