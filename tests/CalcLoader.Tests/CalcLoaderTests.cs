@@ -1,4 +1,3 @@
-using Microsoft.Data.Sqlite;
 using Tests.Shared;
 
 namespace CalcLoader.Tests;
@@ -234,24 +233,7 @@ public class CalcLoaderTests : IDisposable
     private string[] Report(string kind) =>
         File.ReadAllLines(Directory.GetFiles(Path.Combine(m_folder, "reports"), $"{kind}-*").Max()!);
 
-    // Runs the SQL with its values as @p0, @p1, ... and returns the rows it gives, columns joined by '|'
-    private List<string> Query(string sql, params object?[] values)
-    {
-        using SqliteConnection connection = new(m_settings["ConnectionString"]);
-        connection.Open();
-        using SqliteCommand command = new(sql, connection);
-
-        for (int i = 0; i < values.Length; i++)
-            command.Parameters.AddWithValue($"@p{i}", values[i] ?? DBNull.Value);
-
-        using SqliteDataReader reader = command.ExecuteReader();
-        List<string> rows = [];
-
-        while (reader.Read())
-            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-
-        return rows;
-    }
+    private List<string> Query(string sql, params object?[] values) => Stands.Query(m_settings["ConnectionString"], sql, values);
 
     private string SignalIDOf(string pointTag) => Query("SELECT SignalID FROM Measurement WHERE PointTag = @p0", pointTag).Single();
 

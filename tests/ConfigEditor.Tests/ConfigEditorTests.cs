@@ -193,14 +193,10 @@ public sealed class ConfigEditorTests : IDisposable
     public void UnparsableOverrideFallsBackToTheDefault()
     {
         WriteSettings("CommandDelayMilliseconds = [System.Int32]:soon", "FirstDay = later");
-
-        Assert.Equal<object>(1000, Item(SettingsModel.Load(m_folder), "CommandDelayMilliseconds").CurrentValue);
-        Assert.Equal<object>(DayOfWeek.Monday, Item(SettingsModel.Load(m_folder), "FirstDay").CurrentValue);
+        Assert.Equal(["ICCP_mapping_v3.csv", 1000, DayOfWeek.Monday], SettingsModel.Load(m_folder).Items.Select(item => item.CurrentValue));
 
         // A plain value is read as the setting's type
         WriteSettings("CommandDelayMilliseconds = 250", "FirstDay = Friday");
-
-        Assert.Equal<object>(250, Item(SettingsModel.Load(m_folder), "CommandDelayMilliseconds").CurrentValue);
-        Assert.Equal<object>(DayOfWeek.Friday, Item(SettingsModel.Load(m_folder), "FirstDay").CurrentValue);
+        Assert.Equal(["ICCP_mapping_v3.csv", 250, DayOfWeek.Friday], SettingsModel.Load(m_folder).Items.Select(item => item.CurrentValue));
     }
 }

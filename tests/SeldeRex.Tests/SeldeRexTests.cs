@@ -17,16 +17,7 @@ public class SeldeRexTests
     {
         string path = Path.Combine(Path.GetTempPath(), $"selderex-{Guid.NewGuid():N}.db");
 
-        using (SqliteConnection connection = new(Stands.CreateHostDatabase(path)))
-        {
-            connection.Open();
-            SqliteCommand command = new(File.ReadAllText(Path.Combine(Stands.RepoRoot, "stubs", "SeldeRexHost", "Example.sql")) + extraSql, connection);
-
-            for (int i = 0; i < sqlValues.Length; i++)
-                command.Parameters.AddWithValue($"@p{i}", sqlValues[i]);
-
-            command.ExecuteNonQuery();
-        }
+        Stands.Query(Stands.CreateHostDatabase(path), File.ReadAllText(Path.Combine(Stands.RepoRoot, "stubs", "SeldeRexHost", "Example.sql")) + extraSql, sqlValues);
 
         ConcurrentQueue<string> lines = new();
 

@@ -38,12 +38,16 @@ public static class Stands
         return connectionString;
     }
 
-    // Rows of a query, each as its column values joined by '|'
-    public static List<string> Query(string connectionString, string sql)
+    // Rows of a query with its values as @p0, @p1, ..., each as its column values joined by '|'
+    public static List<string> Query(string connectionString, string sql, params object?[] values)
     {
         using SqliteConnection connection = new(connectionString);
         connection.Open();
         using SqliteCommand command = new(sql, connection);
+
+        for (int i = 0; i < values.Length; i++)
+            command.Parameters.AddWithValue($"@p{i}", values[i] ?? DBNull.Value);
+
         using SqliteDataReader reader = command.ExecuteReader();
         List<string> rows = [];
 
