@@ -30,7 +30,9 @@ public sealed class ConsoleOutputBox : RichTextBox
     public void Configure(ConsoleSettings settings)
     {
         // A null setting and any unrecognized value both fall to the default branch, so both
-        // streams are stored unless exactly one is named.
+        // streams are stored unless exactly one is named; an earlier call's scope is dropped.
+        m_storeStandardOutput = m_storeStandardError = false;
+
         switch ((settings.CaptureOutput ?? "both").Trim().ToLowerInvariant())
         {
             case "standard":

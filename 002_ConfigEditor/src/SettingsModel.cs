@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using static Gemstone.Configuration.SettingsSection;
@@ -225,7 +226,7 @@ public sealed partial class SettingsModel
             // A token that fails to parse yields the default value rather than an exception, so
             // one bad override can't block loading; a plain token is read as the setting's type.
             object value = ParseTypedPrefixedValue(token).Value ?? GetDefaultFor(item.Type);
-            return item.Type.IsInstanceOfType(value) ? value : TypeDescriptor.GetConverter(item.Type).ConvertFromInvariantString(value.ToString());
+            return item.Type.IsInstanceOfType(value) ? value : TypeDescriptor.GetConverter(item.Type).ConvertFromInvariantString(Convert.ToString(value, CultureInfo.InvariantCulture));
         }
         catch
         {

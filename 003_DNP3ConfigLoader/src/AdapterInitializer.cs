@@ -145,7 +145,7 @@ public static class AdapterInitializer
                 }
 
                 Console.WriteLine();
-                Console.WriteLine($"Initialized {modbusAcronyms.Count:N0} adapters.");
+                Console.WriteLine($"Initialized {commandCount:N0} adapters.");
             }
             else
             {
@@ -213,8 +213,8 @@ public static class AdapterInitializer
                     }
 
                     // "connected" also contains "connect", so the line that sets the flag is
-                    // always echoed first.
-                    if (lower.Contains("connected"))
+                    // always echoed first; a line reporting a disconnection does not set it.
+                    if (lower.Contains("connected") && !lower.Contains("disconnected") && !lower.Contains("not connected"))
                         connected = true;
                 }
             }

@@ -97,14 +97,6 @@ internal class Program
                         : settings.ConnectionString) ??
                 throw new ArgumentNullException("connectionString", "Failed to load connection string from host service configuration.");
 
-            // Make sure connection string includes "Trusted_Connection=true; TrustServerCertificate=true".
-            Dictionary<string, string> keyValuePairs = connectionString.ParseKeyValuePairs();
-            // Both keys are forced even when the string already holds other credentials. This
-            // happens only on the config-file path, not on the explicit path.
-            keyValuePairs["Trusted_Connection"] = "true";
-            keyValuePairs["TrustServerCertificate"] = "true";
-            connectionString = keyValuePairs.JoinKeyValuePairs();
-
             connectionProvider =
                     (string.IsNullOrWhiteSpace(settings.DataProviderString)
                         ? systemConfig
@@ -118,6 +110,20 @@ internal class Program
                               .FirstOrDefault()
                         : settings.DataProviderString) ??
                 throw new ArgumentNullException("dataProviderString", "Failed to load data provider string from host service configuration.");
+
+            // Make sure a SQL Server connection string includes "Trusted_Connection=true" when it holds no login of its
+            // own, and "TrustServerCertificate=true" unless it says otherwise. This happens only on the config-file
+            // path, not on the explicit path; other providers reject these keys.
+            if (GetCoreDataProviderString(connectionProvider).Contains("SqlClient"))
+            {
+                Dictionary<string, string> keyValuePairs = connectionString.ParseKeyValuePairs();
+
+                if (!keyValuePairs.ContainsKey("User ID") && !keyValuePairs.ContainsKey("UID"))
+                    keyValuePairs.TryAdd("Trusted_Connection", "true");
+
+                keyValuePairs.TryAdd("TrustServerCertificate", "true");
+                connectionString = keyValuePairs.JoinKeyValuePairs();
+            }
         }
 
         // The provider is translated on both paths.

@@ -128,7 +128,7 @@ public static class AdapterInitializer
                 }
 
                 Console.WriteLine();
-                Console.WriteLine($"Initialized {acronyms.Count():N0} adapters.");
+                Console.WriteLine($"Initialized {commandCount:N0} adapters.");
             }
             else
             {
@@ -203,7 +203,7 @@ public static class AdapterInitializer
                         }
                     }
 
-                    if (trimmed.Contains("connected"))
+                    if (trimmed.Contains("connected") && !trimmed.Contains("disconnected") && !trimmed.Contains("not connected"))
                         connected = true;
                 }
             }

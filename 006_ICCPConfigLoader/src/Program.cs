@@ -118,13 +118,6 @@ class Program
                     .Select(element => (string?)element.Attribute("value"))
                     .FirstOrDefault()) ?? throw new ArgumentNullException(nameof(connectionString), "Failed to load connection string from host service configuration.");
 
-            // The connection string is rebuilt as key/value pairs so these two keys are forced to
-            // true whatever the host configuration says, without duplicating an existing entry.
-            Dictionary<string, string> parsedConnectionString = connectionString.ParseKeyValuePairs();
-            parsedConnectionString["Trusted_Connection"] = "true";
-            parsedConnectionString["TrustServerCertificate"] = "true";
-            connectionString = parsedConnectionString.JoinKeyValuePairs();
-
             // Load data provider string from settings or host service configuration
             dataProviderString =
                 (!string.IsNullOrWhiteSpace(settings.DataProviderString) ? settings.DataProviderString :
@@ -133,6 +126,20 @@ class Program
                     .Where(element => "DataProviderString".Equals((string?)element.Attribute("name"), StringComparison.OrdinalIgnoreCase))
                     .Select(element => (string?)element.Attribute("value"))
                     .FirstOrDefault()) ?? throw new ArgumentNullException(nameof(dataProviderString), "Failed to load data provider string from host service configuration.");
+
+            // A SQL Server connection string is rebuilt as key/value pairs so that, where the host configuration
+            // does not set them, a connection without a login of its own is trusted and the server certificate
+            // allowed; other providers reject these keys and take the connection string as it is.
+            if (GetCoreDataProviderString(dataProviderString).Contains("SqlClient"))
+            {
+                Dictionary<string, string> parsedConnectionString = connectionString.ParseKeyValuePairs();
+
+                if (!parsedConnectionString.ContainsKey("User ID") && !parsedConnectionString.ContainsKey("UID"))
+                    parsedConnectionString.TryAdd("Trusted_Connection", "true");
+
+                parsedConnectionString.TryAdd("TrustServerCertificate", "true");
+                connectionString = parsedConnectionString.JoinKeyValuePairs();
+            }
         }
 
         return new AdoDataConnection(connectionString, GetCoreDataProviderString(dataProviderString));

@@ -252,8 +252,8 @@ public static class AdapterInitializer
                     }
 
                     // Any echoed line containing "connected" sets the flag, including one that
-                    // only matched a keyword.
-                    if (detail.Contains("connected"))
+                    // only matched a keyword, unless it reports a disconnection.
+                    if (detail.Contains("connected") && !detail.Contains("disconnected") && !detail.Contains("not connected"))
                         m_connected = true;
                 }
             }

@@ -44,12 +44,6 @@ public static class HostServiceConnection
 
             connectionString = hostServiceConnectionString;
 
-            // Embedded databases usually do not have password, so add a trusted connection and server certificate allowance
-            Dictionary<string, string> connectionStringParameters = connectionString.ParseKeyValuePairs();
-            connectionStringParameters["Trusted_Connection"] = "true";
-            connectionStringParameters["TrustServerCertificate"] = "true";
-            connectionString = connectionStringParameters.JoinKeyValuePairs();
-
             // Load data provider string
             string? hostDataProviderString = string.IsNullOrWhiteSpace(settings.DataProviderString)
                 ? ReadSystemSetting(serviceConfig, "DataProviderString")
@@ -59,6 +53,20 @@ public static class HostServiceConnection
                 throw new ArgumentNullException(nameof(dataProviderString), "Failed to load data provider string from host service configuration.");
 
             dataProviderString = hostDataProviderString;
+
+            // Embedded SQL Server databases usually do not have password, so a connection without a login of its own gets
+            // a trusted connection, and one that does not say otherwise a server certificate allowance; other providers
+            // reject these keywords and take the connection string as it is
+            if (GetCoreDataProviderString(dataProviderString).Contains("SqlClient"))
+            {
+                Dictionary<string, string> connectionStringParameters = connectionString.ParseKeyValuePairs();
+
+                if (!connectionStringParameters.ContainsKey("User ID") && !connectionStringParameters.ContainsKey("UID"))
+                    connectionStringParameters.TryAdd("Trusted_Connection", "true");
+
+                connectionStringParameters.TryAdd("TrustServerCertificate", "true");
+                connectionString = connectionStringParameters.JoinKeyValuePairs();
+            }
         }
 
         // Normalize known host-specific data providers to their core equivalents

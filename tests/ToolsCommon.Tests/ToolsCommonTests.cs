@@ -52,6 +52,14 @@ public class ToolsCommonTests : IDisposable
             Assert.Equal(DatabaseType.SQLite, connection.DatabaseType);
 
         Assert.Throws<InvalidOperationException>(() => HostServiceConnection.Open(new HostSettings { InstallPathOverride = m_folder }));
+
+        // The host configuration's SQLite connection string is taken as it is
+        File.WriteAllText(Path.Combine(m_folder, "openPDC.exe.config"), "<configuration><categorizedSettings><systemSettings>" +
+            $"<add name=\"ConnectionString\" value=\"{settings.ConnectionString}\" /><add name=\"DataProviderString\" value=\"{settings.DataProviderString}\" />" +
+            "</systemSettings></categorizedSettings></configuration>");
+
+        using (AdoDataConnection connection = HostServiceConnection.Open(new HostSettings { InstallPathOverride = m_folder }))
+            Assert.Equal(settings.ConnectionString, connection.Connection.ConnectionString);
     }
 
     [Fact]
