@@ -94,8 +94,8 @@ public static class MappingDiff {
                 continue;
             }
 
-            // The point existed in the previous mapping under a different index.
-            if (previousByPoint.TryGetValue(currentPointID, out (string MapType, int DNPIndex) previousSlot)) {
+            // The point existed in the previous mapping of this map type under a different index.
+            if (previousByPoint.TryGetValue(currentPointID, out (string MapType, int DNPIndex) previousSlot) && previousSlot.MapType == mapType) {
                 // The point ID is unchanged here, and PreviousDNPIndex carries the old slot.
                 reassignments.Add(new MappingReassignment {
                     DeviceAcronym = deviceAcronym,

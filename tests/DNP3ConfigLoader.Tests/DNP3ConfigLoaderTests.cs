@@ -149,6 +149,20 @@ public class DNP3ConfigLoaderTests : IDisposable
     }
 
     [Fact]
+    public void OrphanDisabledMeasurementIsEnabledWhenItReappears()
+    {
+        m_settings["OrphanHandling"] = "Disable";
+        Run();
+        WriteCIM(NorthMW, SouthKV, SouthBreaker);
+        Run();
+        Assert.Equal(["NORTH_SW|0"], Query("SELECT PointTag, Enabled FROM Measurement WHERE Enabled = 0"));
+
+        WriteCIM(NorthMW, NorthSW, SouthKV, SouthBreaker);
+        Run();
+        Assert.Empty(Query("SELECT PointTag FROM Measurement WHERE Enabled = 0"));
+    }
+
+    [Fact]
     public void OrphanGuardDowngradesDeleteToLeave()
     {
         Run();

@@ -110,6 +110,7 @@ public static class CustomActionAdapterOperations
         catch (Exception ex)
         {
             Console.WriteLine($"ERROR disabling CustomActionAdapter \"{adapter.AdapterName}\": {ex.Message}");
+            adapter.Enabled = true;
             return TableAction.Failed;
         }
     }

@@ -57,6 +57,7 @@ public static class DeviceOperations
         catch (Exception ex)
         {
             Console.WriteLine($"Error occurred while disabling Device record \"{device.Acronym}\": {ex.Message}");
+            device.Enabled = true;
             return TableAction.Failed;
         }
     }

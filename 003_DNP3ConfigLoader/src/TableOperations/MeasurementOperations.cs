@@ -188,8 +188,8 @@ public static partial class MeasurementOperations
         {
             Measurement? record;
 
-            // Skip write entirely if the existing record matches all scalar fields
-            if (existingRecord is not null && existingRecord.DeviceID == deviceID
+            // Skip write entirely if the existing enabled record matches all scalar fields
+            if (existingRecord is not null && existingRecord.Enabled && existingRecord.DeviceID == deviceID
                 && existingRecord.HistorianID == historianID
                 && existingRecord.SignalTypeID == signalTypeID
                 && existingRecord.PointTag == pointTag
@@ -477,7 +477,7 @@ public static partial class MeasurementOperations
 
             for (int i = 0; i < count; i++)
             {
-                parameters[i] = toDelete[offset + i].SignalID;
+                parameters[i] = connection.Guid(toDelete[offset + i].SignalID);
                 placeholders[i] = "{" + i + "}";
             }
 
