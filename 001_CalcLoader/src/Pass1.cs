@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using CalcLoader.TableOperations;
 using SeldeRex;
@@ -851,8 +852,8 @@ public static class Pass1
         int signalTypeID = processParameters.SignalTypeIDs[SignalTypeAcronym(layout.SignalType)];
 
         // A value that does not parse as a double silently becomes an adder of 0; parsing uses the
-        // current culture.
-        double adder = double.TryParse(csvSlot.ConstantValue, out double constant) ? constant : 0.0D;
+        // invariant culture, as the CSV is written.
+        double adder = double.TryParse(csvSlot.ConstantValue, CultureInfo.InvariantCulture, out double constant) ? constant : 0.0D;
 
         (Measurement? constantMeasurement, TableAction action) = MeasurementOperations.GetOrCreate(
             measurementOps:  processParameters.MeasurementTable,

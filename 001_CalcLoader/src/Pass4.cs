@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using CalcLoader.TableOperations;
 using Gemstone.Numeric.EE;
 using Gemstone.Timeseries;
@@ -108,9 +109,9 @@ public static class Pass4
 
             reports.Add(report);
 
-            // Parsing uses the current culture, so the accepted decimal separator depends on the
-            // machine running the load.
-            if (!double.TryParse(entry.Value, out double value))
+            // Parsing uses the invariant culture, as the CSV is written, so the decimal separator is
+            // a dot whatever the machine running the load.
+            if (!double.TryParse(entry.Value, CultureInfo.InvariantCulture, out double value))
             {
                 report.Warnings.Add($"Value \"{entry.Value}\" is not a number — entry skipped.");
                 report.Status = ManualEntryStatus.SkippedInvalidValue;

@@ -51,7 +51,7 @@ public static class PointTagBuilder
     /// </summary>
     private static string TryBuildFormattedTag(string compositeID, string pointTagTemplate)
     {
-        if (string.IsNullOrEmpty(compositeID))
+        if (string.IsNullOrEmpty(compositeID) || pointTagTemplate is null)
             return null;
 
         int dotIndex = compositeID.IndexOf('.');

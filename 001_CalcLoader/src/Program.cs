@@ -122,7 +122,7 @@ internal class Program
 
         // Uses the node named 'Default' when there is one, and otherwise whichever node the
         // database returns first.
-        Guid? nodeID = connection.ExecuteScalar<Guid?>("SELECT ID FROM Node WHERE Name = 'Default'") ?? connection.ExecuteScalar<Guid?>("SELECT TOP 1 ID FROM Node");
+        Guid? nodeID = connection.ExecuteScalar<Guid?>("SELECT ID FROM Node WHERE Name = 'Default'") ?? connection.ExecuteScalar<Guid?>("SELECT ID FROM Node");
 
         if (!nodeID.HasValue)
             throw new InvalidOperationException("Failed to load default node ID");

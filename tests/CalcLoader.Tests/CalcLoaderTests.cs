@@ -174,6 +174,27 @@ public class CalcLoaderTests : IDisposable
     }
 
     [Fact]
+    public void DecimalValuesAreReadWithADotUnderAnyCulture()
+    {
+        // Under a culture whose decimal separator is a comma, a constant's and a manual entry's dot is still the decimal point
+        string? culture = Environment.GetEnvironmentVariable("LC_ALL");
+        Environment.SetEnvironmentVariable("LC_ALL", "de_DE.UTF-8");
+
+        try
+        {
+            WriteCalcs([.. ConstantKV.Select(line => line.Replace(",,138", ",,137.5"))]);
+            WriteManualEntries("MANUAL.NORTH_BRK,NORTH.BRK,me-brk,1.5");
+            Run();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LC_ALL", culture);
+        }
+
+        Assert.Equal(["m-kv138|137.5", "me-brk|1.5"], Query("SELECT AlternateTag, Adder FROM Measurement WHERE AlternateTag IN (@p0, @p1) ORDER BY AlternateTag", "m-kv138", "me-brk"));
+    }
+
+    [Fact]
     public void ChangedAdaptersAreInitializedThroughHostConsole()
     {
         string log = Path.Combine(m_folder, "console.log");

@@ -114,16 +114,15 @@ public static class CustomFilterAdapterOperations
 
     /// <summary>Bulk-insert all filter adapters queued by <see cref="GetOrCreate"/> (used for new-adapter
     /// rows so their values match) in one <c>SqlBulkCopy</c>, then clear the queue. Falls back to
-    /// row-at-a-time inserts off SQL Server / without an ADO connection. Returns the number written.</summary>
-    public static int FlushPendingInserts(AdoDataConnection? connection, List<CustomFilterAdapter> pendingInserts)
+    /// row-at-a-time inserts off SQL Server. Returns the number written.</summary>
+    public static int FlushPendingInserts(AdoDataConnection connection, List<CustomFilterAdapter> pendingInserts)
     {
         if (pendingInserts.Count == 0)
             return 0;
 
         int count = pendingInserts.Count;
 
-        // Bulk copy needs a native SqlConnection; any other provider, or a null connection, goes
-        // to the per-record path.
+        // Bulk copy needs a native SqlConnection; any other provider goes to the per-record path.
         if (connection is not null && connection.DatabaseType == Gemstone.Data.DatabaseType.SQLServer && connection.Connection is SqlConnection sqlConnection)
         {
             DataTable dataTable = new DataTable();
