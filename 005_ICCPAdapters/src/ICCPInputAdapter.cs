@@ -95,6 +95,7 @@ namespace ICCPAdapters
 
         // Singleton protection
         private static int s_singletonInitialized;
+        private bool m_singletonOwner;                              // Set when this instance claimed the singleton flag
 
         #endregion
 
@@ -214,9 +215,11 @@ namespace ICCPAdapters
         {
             // The Galdavo library allows only one instance per process, so the first adapter to
             // initialize claims this static flag. Any later instance throws here before it
-            // subscribes to library events. The flag is released in the finally block of Dispose.
+            // subscribes to library events. The flag is released in the finally block of the owner's Dispose.
             if (Interlocked.CompareExchange(ref s_singletonInitialized, 1, 0) != 0)
                 throw new InvalidOperationException("JalbeTec library has already been initialized by another adapter instance: only one instance of the library can run per process.");
+
+            m_singletonOwner = true;
 
             ICCPLibrary.VerifyConfiguration(ICCPLibrary.GetConfiguredNetworkPath("ConfigPath", false), true);
             ICCPLibrary.LogMessage += ICCPLibrary_LogMessage;
@@ -332,9 +335,9 @@ namespace ICCPAdapters
                 if (!disposing)
                     return;
 
-                // The library is shut down before the handlers are removed, and only if it is
-                // still initialized.
-                if (ICCPLibrary.Initialized)
+                // The library is shut down before the handlers are removed, and only by the instance
+                // that owns it and only if it is still initialized.
+                if (m_singletonOwner && ICCPLibrary.Initialized)
                     ICCPLibrary.Shutdown();
 
                 ICCPLibrary.ReceivedPackedProtectionEvent -= ICCPLibrary_ReceivedPackedProtectionEvent;
@@ -349,9 +352,10 @@ namespace ICCPAdapters
             finally
             {
                 // This runs in the finally block, so it also runs when disposing is false and the
-                // early return is taken. The flag is always released and another adapter can
-                // initialize the library later.
-                Interlocked.Exchange(ref s_singletonInitialized, 0);
+                // early return is taken. The owner always releases the flag so another adapter can
+                // initialize the library later; an instance that was refused leaves it alone.
+                if (m_singletonOwner)
+                    Interlocked.Exchange(ref s_singletonInitialized, 0);
                 m_disposed = true;          // Prevent duplicate dispose.
                 base.Dispose(disposing);    // Call base class Dispose().
 

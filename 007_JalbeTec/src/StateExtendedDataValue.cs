@@ -57,17 +57,10 @@ public readonly struct StateExtendedDataValue(string name) : IDataValue<byte>
     public string Name => m_name;
 
     /// <summary>
-    /// Gets state value of the data point.
+    /// Gets or sets state value of the data point; bits 7 and 6 of Flags are Invalid and Questionable
+    /// in the extended quality layout, not the state.
     /// </summary>
-    public byte Value
-    {
-        // The state is derived from bits 7 and 6 of Flags. In the extended layout those bits are
-        // also listed as Invalid and Questionable, so changing Flags changes the reported state.
-        // For example, 0x80 gives 2.
-        get => (byte)((byte)Flags >> 6);
-        // Writes are discarded; Value always follows Flags.
-        init { }
-    }
+    public byte Value { get; init; }
 
     /// <summary>
     /// Gets or sets information quality flags.
@@ -86,7 +79,7 @@ public readonly struct StateExtendedDataValue(string name) : IDataValue<byte>
 
     object IDataValue.Value
     {
-        // Boxes the derived byte.
+        // Boxes the stored byte.
         get => Value;
         // An assignment through the interface is dropped.
         init { }

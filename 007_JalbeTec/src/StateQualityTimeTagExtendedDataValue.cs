@@ -57,16 +57,10 @@ public readonly struct StateQualityTimeTagExtendedDataValue(string name) : IData
     public string Name => m_name;
 
     /// <summary>
-    /// Gets state value of the data point.
+    /// Gets or sets state value of the data point; bits 7 and 6 of Flags are Invalid and Questionable
+    /// in the extended quality layout, not the state.
     /// </summary>
-    public byte Value
-    {
-        // The state is taken from the top two bits of Flags, which the extended quality layout
-        // also uses for Invalid and Questionable. For example, 0x40 gives 1.
-        get => (byte)((byte)Flags >> 6);
-        // Value is derived from Flags, so an assignment is ignored.
-        init { }
-    }
+    public byte Value { get; init; }
 
     /// <summary>
     /// Gets or sets information quality flags.
@@ -80,7 +74,7 @@ public readonly struct StateQualityTimeTagExtendedDataValue(string name) : IData
 
     object IDataValue.Value
     {
-        // Boxes the derived state byte.
+        // Boxes the stored state byte.
         get => Value;
         init { }
     }

@@ -159,7 +159,11 @@ void service_iccp_operations(void)
         }
         else if (strncmp(type, "State", 5) == 0 && strncmp(type, "StateSupp", 9) != 0)
         {
-            flags |= pass % 2 ? 0x40 : 0x80;
+            /* The extended types carry the state in the value's bits 7-6; their quality's bits 7-6 are Invalid and Questionable */
+            if (strstr(type, "Extended"))
+                shown = value = pass % 2 ? 0x40 : 0x80;
+            else
+                flags |= pass % 2 ? 0x40 : 0x80;
         }
 
         log_message(LOG_DEBUG, "Pass %d: %s (%s) value %g, flags 0x%02X", pass, point->name, type, shown, flags);

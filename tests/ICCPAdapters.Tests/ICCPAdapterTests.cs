@@ -129,8 +129,9 @@ public class ICCPAdapterTests : IDisposable
         Directory.CreateDirectory(folder);
         Assert.Throws<FileNotFoundException>(() => ICCPLibrary.VerifyConfiguration(folder, false));
 
-        // Restored, the file is found without restoring
+        // Restored under its own name, the file is found without restoring
         ICCPLibrary.VerifyConfiguration(folder);
+        Assert.True(File.Exists(Path.Combine(folder, "siscoiccpcfg.xml")));
         ICCPLibrary.VerifyConfiguration(folder, false);
         Directory.Delete(folder, true);
     }
@@ -139,7 +140,7 @@ public class ICCPAdapterTests : IDisposable
     public void LibraryDecodesEachKindOfValueAndLogs()
     {
         WriteConfig("R:Real", "S:State", "D:Discrete", "SS:StateSupp", "RT:RealQTimeTag", "SE:StateExtended", "SPE:SingleProtectionEvent",
-            "PPE:PackedProtectionEvent", "MMS:MMSObjectName", "TS:Timestamp", "I16:Int16", "DSC:DSConditions", "VS:VisibleString");
+            "PPE:PackedProtectionEvent", "MMS:MMSObjectName", "TS:Timestamp", "I16:Int16", "DSC:DSConditions", "VS:VisibleString", "SQE:StateQTimeTagExtended");
         ConcurrentDictionary<string, object> received = new();
         ConcurrentQueue<(MessageLevel Level, string Message)> log = new();
         EventHandler<GSF.EventArgs<IDataValue>> onValue = (_, e) => received[e.Argument.Name] = e.Argument;
@@ -158,7 +159,7 @@ public class ICCPAdapterTests : IDisposable
         try
         {
             Assert.True(ICCPLibrary.Initialize("Test", 20));
-            WaitFor(() => received.Count == 13);
+            WaitFor(() => received.Count == 14);
             ICCPLibrary.Shutdown();
         }
         finally
@@ -180,7 +181,9 @@ public class ICCPAdapterTests : IDisposable
         Assert.Equal((501.5f, DataQuality.TimestampInvalid), (timeTagged.Value, timeTagged.Flags));
         Assert.InRange(timeTagged.Timestamp, DateTime.UtcNow.AddSeconds(-10), DateTime.UtcNow);
         StateExtendedDataValue extended = (StateExtendedDataValue)received["SE"];
-        Assert.Equal((1, DataQuality.ValidityHeld | DataQuality.Normal, (ushort)1), (extended.Value, extended.Flags, extended.ChangeOfValue));
+        Assert.Equal((1, DataQuality.ValidityHeld, (ushort)1), (extended.Value, extended.Flags, extended.ChangeOfValue));
+        StateQualityTimeTagExtendedDataValue extendedTimeTagged = (StateQualityTimeTagExtendedDataValue)received["SQE"];
+        Assert.Equal((1, DataQuality.TimestampInvalid), (extendedTimeTagged.Value, extendedTimeTagged.Flags));
         Assert.Equal(701, ((SingleProtectionEvent)received["SPE"]).OperatingTime);
         Assert.Equal(801, ((PackedProtectionEvent)received["PPE"]).OperatingTime);
         Assert.Equal("MMS", ((MMSObjectName)received["MMS"]).Name);
@@ -227,9 +230,16 @@ public class ICCPAdapterTests : IDisposable
     [Fact]
     public void SecondAdapterInstanceIsRefused()
     {
-        ICCPInputAdapter first = CreateAdapter("");
+        WriteConfig("PT01:Real");
+        ICCPInputAdapter first = CreateAdapter("ServiceInterval=20; DataLossInterval=0", "ICCP{PT01:Real}");
         first.Initialize();
+        first.Start();
 
+        // Disposing a refused instance leaves the first one's library running and the singleton claimed
+        ICCPInputAdapter second = CreateAdapter("");
+        Assert.Throws<InvalidOperationException>(() => second.Initialize());
+        second.Dispose();
+        Assert.True(ICCPLibrary.Initialized);
         Assert.Throws<InvalidOperationException>(() => CreateAdapter("").Initialize());
 
         first.Dispose();

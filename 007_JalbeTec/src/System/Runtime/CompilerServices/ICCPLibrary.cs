@@ -40,6 +40,11 @@ namespace JalbeTec
         // attempt to service native library on the same thread as shutdown, we can synchronize these operations.
         private static volatile bool s_shuttingDown;
 
+        // Delegates given to native code, held here so the GC does not collect them while native code calls them
+        private static readonly LogMessageCallback s_logMessageCallback = LogMessageHandler;
+        private static readonly ReceiveDataValueCallback s_receiveDataValueCallback = ReceiveDataHandler;
+        private static readonly ReceiveMMSObjectNameCallback s_receiveMMSObjectNameCallback = ReceiveMMSObjectNameHandler;
+
         #endregion
 
         #region [ Constructors ]
@@ -251,15 +256,14 @@ namespace JalbeTec
         }
 
         /// <summary>
-        /// Delegates given to native code must stay alive; method group conversions here create new
-        /// delegates each call.
+        /// Delegates given to native code must stay alive, so the ones held in static fields are passed.
         /// </summary>
         private static void SetupGlobalCallbacks()
         {
             // Log severities arrive as numeric codes mapped in LogMessageHandler.
-            NativeMethods.set_log_message_callback(LogMessageHandler);
-            NativeMethods.set_receive_data_value_callback(ReceiveDataHandler);
-            NativeMethods.set_receive_mms_object_name_callback(ReceiveMMSObjectNameHandler);
+            NativeMethods.set_log_message_callback(s_logMessageCallback);
+            NativeMethods.set_receive_data_value_callback(s_receiveDataValueCallback);
+            NativeMethods.set_receive_mms_object_name_callback(s_receiveMMSObjectNameCallback);
         }
 
         /// <summary>
@@ -335,12 +339,12 @@ namespace JalbeTec
                     DataType.StateSuppQTimeTag => new StateSupplementalQualityTimeTagDataValue(name) { Value = (byte)value, Flags = flags, Timestamp = timestamp.AsDateTime() },
                     // Handle extended data types
                     DataType.RealExtended => new RealExtendedDataValue(name) { Value = value.AsSingle(), Flags = flags, Timestamp = timestamp.AsDateTime(), ChangeOfValue = cov },
-                    DataType.StateExtended => new StateExtendedDataValue(name) { Flags = flags, Timestamp = timestamp.AsDateTime(), ChangeOfValue = cov },
+                    DataType.StateExtended => new StateExtendedDataValue(name) { Value = (byte)((byte)value >> 6), Flags = flags, Timestamp = timestamp.AsDateTime(), ChangeOfValue = cov },
                     DataType.DiscreteExtended => new DiscreteExtendedDataValue(name) { Value = value, Flags = flags, Timestamp = timestamp.AsDateTime(), ChangeOfValue = cov },
                     DataType.StateSuppExtended => new StateSupplementalExtendedDataValue(name) { Value = (byte)value, Flags = flags, Timestamp = timestamp.AsDateTime(), ChangeOfValue = cov },
                     // Handle extended time tagged quality data types
                     DataType.RealQTimeTagExtended => new RealQualityTimeTagExtendedDataValue(name) { Value = value.AsSingle(), Flags = flags, Timestamp = timestamp.AsDateTime() },
-                    DataType.StateQTimeTagExtended => new StateQualityTimeTagExtendedDataValue(name) { Flags = flags, Timestamp = timestamp.AsDateTime() },
+                    DataType.StateQTimeTagExtended => new StateQualityTimeTagExtendedDataValue(name) { Value = (byte)((byte)value >> 6), Flags = flags, Timestamp = timestamp.AsDateTime() },
                     DataType.DiscreteQTimeTagExtended => new DiscreteQualityTimeTagExtendedDataValue(name) { Value = value, Flags = flags, Timestamp = timestamp.AsDateTime() },
                     DataType.StateSuppQTimeTagExtended => new StateSupplementalQualityTimeTagExtendedDataValue(name) { Value = (byte)value, Flags = flags, Timestamp = timestamp.AsDateTime() },
                     // Handle other data types
