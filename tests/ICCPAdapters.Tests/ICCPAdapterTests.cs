@@ -158,7 +158,7 @@ public class ICCPAdapterTests : IDisposable
 
         try
         {
-            Assert.True(ICCPLibrary.Initialize("Test", 20));
+            Assert.True(ICCPLibrary.Initialize("Test", 200));
             WaitFor(() => received.Count == 14);
             ICCPLibrary.Shutdown();
         }
