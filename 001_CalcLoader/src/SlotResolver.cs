@@ -90,7 +90,7 @@ namespace CalcLoader
             }
 
             // Count CSV lines per A-suffix; suffixes used by a single line map directly.
-            HashSet<int> duplicateCIM = new();
+            HashSet<int> assignedCIM = new();
             Dictionary<int, int> cimCounts = new();
 
             for (int i = 0; i < resolved.Count; i++)
@@ -125,7 +125,7 @@ namespace CalcLoader
                 slots.Add(new ResolvedSlot { CSVSlot = csvSlot, Layout = directSlot, Outcome = SlotResolutionOutcome.Direct });
                 // Seats are tracked as taken by CIM number, so later passes skip every seat with
                 // this number, not only this one.
-                duplicateCIM.Add(cim);
+                assignedCIM.Add(cim);
             }
 
             // Extra CSV lines with the same A-suffix map to additional Repeatable seats.
@@ -160,7 +160,7 @@ namespace CalcLoader
                     {
                         // Because taken seats are tracked by CIM number, this only finds seats
                         // whose number is still wholly free.
-                        if (slot.Arity == SlotArityRole.Repeatable && slot.CIMSlot == cim && !duplicateCIM.Contains(slot.CIMSlot))
+                        if (slot.Arity == SlotArityRole.Repeatable && slot.CIMSlot == cim && !assignedCIM.Contains(slot.CIMSlot))
                             repeatSeats.Add(slot);
                     }
 
@@ -179,7 +179,7 @@ namespace CalcLoader
 
                         foreach (ArgumentSlot slot in layout)
                         {
-                            if (slot.Arity == SlotArityRole.Repeatable && !duplicateCIM.Contains(slot.CIMSlot))
+                            if (slot.Arity == SlotArityRole.Repeatable && !assignedCIM.Contains(slot.CIMSlot))
                                 seats.Add(slot);
                         }
 
@@ -212,7 +212,7 @@ namespace CalcLoader
                         ArgumentSlot seat = seats[p];
 
                         slots.Add(new ResolvedSlot { CSVSlot = csvSlot, Layout = seat, Outcome = outcome });
-                        duplicateCIM.Add(seat.CIMSlot);
+                        assignedCIM.Add(seat.CIMSlot);
                     }
                 }
             }
@@ -245,7 +245,7 @@ namespace CalcLoader
                 if (constantCount > 0)
                 {
                     // Constants may only take free Input seats, sorted by CIM slot.
-                    List<ArgumentSlot> constSeats = CollectAndSortByCIMSlot(layout, duplicateCIM, SlotDirection.Input, true);
+                    List<ArgumentSlot> constSeats = CollectAndSortByCIMSlot(layout, assignedCIM, SlotDirection.Input, true);
 
                     // Constants are placed only when their count equals the free Input seats;
                     // otherwise they stay with the unsuffixed slots for the later passes.
@@ -261,7 +261,7 @@ namespace CalcLoader
                             ArgumentSlot seat = constSeats[si++];
 
                             slots.Add(new ResolvedSlot { CSVSlot = unsuffixed[i].Slot, Layout = seat, Outcome = SlotResolutionOutcome.FallbackByDirection });
-                            duplicateCIM.Add(seat.CIMSlot);
+                            assignedCIM.Add(seat.CIMSlot);
                         }
 
                         // Constants are removed from the list only after they were placed, so
@@ -271,7 +271,7 @@ namespace CalcLoader
                 }
 
                 // Accumulator either peels off the unique Output seat or pairs in CSV order.
-                List<ArgumentSlot> remaining = CollectAndSortByCIMSlot(layout, duplicateCIM, SlotDirection.Input, false);
+                List<ArgumentSlot> remaining = CollectAndSortByCIMSlot(layout, assignedCIM, SlotDirection.Input, false);
                 int accumulatorCount = 0;
 
                 for (int i = 0; i < unsuffixed.Count; i++)
@@ -312,12 +312,12 @@ namespace CalcLoader
                         if (accumulator is not null)
                         {
                             slots.Add(new ResolvedSlot { CSVSlot = accumulator, Layout = singleOutput, Outcome = SlotResolutionOutcome.FallbackByDirection });
-                            duplicateCIM.Add(singleOutput.CIMSlot);
+                            assignedCIM.Add(singleOutput.CIMSlot);
 
                             unsuffixed = FilterOutAccumulators(unsuffixed);
                             // The pool is rebuilt because the Output seat just taken has to drop
                             // out before the next pass.
-                            remaining = CollectAndSortByCIMSlot(layout, duplicateCIM, SlotDirection.Input, false);
+                            remaining = CollectAndSortByCIMSlot(layout, assignedCIM, SlotDirection.Input, false);
                         }
                     }
                 }
@@ -328,13 +328,13 @@ namespace CalcLoader
                     for (int i = 0; i < unsuffixed.Count; i++)
                     {
                         slots.Add(new ResolvedSlot { CSVSlot = unsuffixed[i].Slot, Layout = remaining[i], Outcome = SlotResolutionOutcome.FallbackByPosition });
-                        duplicateCIM.Add(remaining[i].CIMSlot);
+                        assignedCIM.Add(remaining[i].CIMSlot);
                     }
 
                     warnings.Add($"EMS \"{row.EMSName}\" line {row.LineNumber:N0}: positionally assigned {accumulatorCount:N0} unsuffixed accumulator slot(s) to remaining seat(s) in CSV-block order — assignment is heuristic, verify mapping.");
 
                     unsuffixed = FilterOutAccumulators(unsuffixed);
-                    remaining = CollectAndSortByCIMSlot(layout, duplicateCIM, SlotDirection.Input, false);
+                    remaining = CollectAndSortByCIMSlot(layout, assignedCIM, SlotDirection.Input, false);
                 }
 
                 if (unsuffixed.Count > 0)
@@ -343,7 +343,7 @@ namespace CalcLoader
                     if (unsuffixed.Count == 1 && remaining.Count == 1)
                     {
                         slots.Add(new ResolvedSlot { CSVSlot = unsuffixed[0].Slot, Layout = remaining[0], Outcome = SlotResolutionOutcome.FallbackSingleUnknown });
-                        duplicateCIM.Add(remaining[0].CIMSlot);
+                        assignedCIM.Add(remaining[0].CIMSlot);
                     }
                     else
                     {
@@ -369,7 +369,7 @@ namespace CalcLoader
                             for (int i = 0; i < unsuffixed.Count && i < remaining.Count; i++)
                             {
                                 slots.Add(new ResolvedSlot { CSVSlot = unsuffixed[i].Slot, Layout = remaining[i], Outcome = SlotResolutionOutcome.FallbackByCSVOrder });
-                                duplicateCIM.Add(remaining[i].CIMSlot);
+                                assignedCIM.Add(remaining[i].CIMSlot);
                             }
                         }
                         else if (allOutput && unsuffixed.Count == remaining.Count)
@@ -377,7 +377,7 @@ namespace CalcLoader
                             for (int i = 0; i < unsuffixed.Count; i++)
                             {
                                 slots.Add(new ResolvedSlot { CSVSlot = unsuffixed[i].Slot, Layout = remaining[i], Outcome = SlotResolutionOutcome.FallbackByDirection });
-                                duplicateCIM.Add(remaining[i].CIMSlot);
+                                assignedCIM.Add(remaining[i].CIMSlot);
                             }
                         }
                         else
