@@ -185,8 +185,8 @@ public static class Pass2
         // Line number 0 is excluded, which leaves out the synthetic singleton reports. When
         // reports share a line number, the first one gets the warning.
         Dictionary<int, Pass2RowReport> reportsByLineNumber = reports
-            .Where(print => print.LineNumber > 0)
-            .GroupBy(print => print.LineNumber)
+            .Where(report => report.LineNumber > 0)
+            .GroupBy(report => report.LineNumber)
             .ToDictionary(grouping => grouping.Key, grouping => grouping.First());
 
         // ToDictionary throws on a duplicate key, so line numbers in CalcRows must be unique.
@@ -212,9 +212,9 @@ public static class Pass2
                 action = CustomFilterAdapterOperations.Disable(processParameters.CustomFilterAdapterTable, filter);
                 isFilter = true;
             }
-            else if (processParameters.CustomActionAdapterByName.TryGetValue(adapterName, out CustomActionAdapter? action_adapter))
+            else if (processParameters.CustomActionAdapterByName.TryGetValue(adapterName, out CustomActionAdapter? actionAdapter))
             {
-                action = CustomActionAdapterOperations.Disable(processParameters.CustomActionAdapterTable, action_adapter);
+                action = CustomActionAdapterOperations.Disable(processParameters.CustomActionAdapterTable, actionAdapter);
                 isFilter = false;
             }
             else
