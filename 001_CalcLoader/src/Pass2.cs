@@ -1196,13 +1196,13 @@ public static class Pass2
         foreach (CalcDefinition definition in processParameters.AllCalcDefinitions.Where(calcDefinition => calcDefinition.IsSingleton))
         {
             // Create a synthetic report so the CSV has one row per calc type.
-            string adapterName = definition.EMSNames.Count > 0 ? definition.EMSNames[0] : definition.AssemblyQualifiedTypeName;
+            string singletonName = definition.EMSNames.Count > 0 ? definition.EMSNames[0] : definition.AssemblyQualifiedTypeName;
 
             Pass2RowReport rowReport = new()
             {
                 LineNumber = 0,
-                CalculationMrid = adapterName,
-                EMSName = adapterName
+                CalculationMrid = singletonName,
+                EMSName = singletonName
             };
 
             reports.Add(rowReport);
@@ -1211,7 +1211,7 @@ public static class Pass2
 
             if (string.IsNullOrEmpty(connectionString))
             {
-                rowReport.Warnings.Add($"Singleton calc \"{adapterName}\" exposes no SingletonConnectionStringTemplate — row not written.");
+                rowReport.Warnings.Add($"Singleton calc \"{singletonName}\" exposes no SingletonConnectionStringTemplate — row not written.");
                 continue;
             }
 
@@ -1221,22 +1221,22 @@ public static class Pass2
 
             // Singleton adapters are named "CALC!" plus the cleaned name, with no Mrid token. Each
             // singleton definition therefore needs a unique name.
-            string signalReference = "CALC!" + Common.GetCleanIdentifier(adapterName);
+            string adapterName = "CALC!" + Common.GetCleanIdentifier(singletonName);
 
             TableAction action;
             bool anySuccessfulUpsert;
 
             if (definition.IsFilterAdapter)
             {
-                CustomFilterAdapterOperations.DeleteFromActionTable(processParameters.CustomActionAdapterTable, processParameters.CustomActionAdapterByName, signalReference);
+                CustomFilterAdapterOperations.DeleteFromActionTable(processParameters.CustomActionAdapterTable, processParameters.CustomActionAdapterByName, adapterName);
 
-                processParameters.CustomFilterAdapterByName.TryGetValue(signalReference, out CustomFilterAdapter? existing);
+                processParameters.CustomFilterAdapterByName.TryGetValue(adapterName, out CustomFilterAdapter? existing);
 
                 (CustomFilterAdapter? upsertResult, TableAction upsertAction) = CustomFilterAdapterOperations.GetOrCreate
                 (
                     processParameters.CustomFilterAdapterTable,
                     processParameters.NodeID,
-                    signalReference,
+                    adapterName,
                     processParameters.Settings.CalcAssemblyName,
                     definition.AssemblyQualifiedTypeName,
                     connectionString,
@@ -1248,17 +1248,17 @@ public static class Pass2
                 anySuccessfulUpsert = upsertResult is not null;
 
                 if (upsertResult is not null)
-                    processParameters.CustomFilterAdapterByName[signalReference] = upsertResult;
+                    processParameters.CustomFilterAdapterByName[adapterName] = upsertResult;
             }
             else
             {
-                processParameters.CustomActionAdapterByName.TryGetValue(signalReference, out CustomActionAdapter? existing);
+                processParameters.CustomActionAdapterByName.TryGetValue(adapterName, out CustomActionAdapter? existing);
 
                 (CustomActionAdapter? upsertResult, TableAction upsertAction) = CustomActionAdapterOperations.GetOrCreate
                 (
                     processParameters.CustomActionAdapterTable,
                     processParameters.NodeID,
-                    signalReference,
+                    adapterName,
                     processParameters.Settings.CalcAssemblyName,
                     definition.AssemblyQualifiedTypeName,
                     connectionString,
@@ -1270,22 +1270,22 @@ public static class Pass2
                 anySuccessfulUpsert = upsertResult is not null;
 
                 if (upsertResult is not null)
-                    processParameters.CustomActionAdapterByName[signalReference] = upsertResult;
+                    processParameters.CustomActionAdapterByName[adapterName] = upsertResult;
             }
 
-            rowReport.AdapterName = signalReference;
+            rowReport.AdapterName = adapterName;
             rowReport.Action = action;
 
             if (!anySuccessfulUpsert)
             {
-                rowReport.Warnings.Add($"Singleton \"{adapterName}\" upsert returned null.");
+                rowReport.Warnings.Add($"Singleton \"{singletonName}\" upsert returned null.");
             }
             else
             {
-                processParameters.WrittenAdapterNames.Add(signalReference);
+                processParameters.WrittenAdapterNames.Add(adapterName);
                 // Singletons are marked for initialization even when the upsert made no change,
                 // unlike row adapters.
-                processParameters.AdaptersRequiringInitialization.Add(signalReference);
+                processParameters.AdaptersRequiringInitialization.Add(adapterName);
             }
 
             Tally(action, ref createdCount, ref updatedCount, ref skippedCount, ref failedCount);
