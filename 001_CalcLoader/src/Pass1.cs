@@ -783,8 +783,8 @@ public static class Pass1
         // BuildDescription.
         string classifyToken = classification switch
         {
-            SlotClassification.CalcShared => " calc-shared ",
-            _                             => " calc-new "
+            SlotClassification.CalcShared => Common.CalcSharedToken,
+            _                             => Common.CalcNewToken
         };
 
         string description = BuildDescription(csvSlot, layout, row, classifyToken);
@@ -929,7 +929,7 @@ public static class Pass1
         CalcRow      row)
     {
         System.Text.StringBuilder sb = new();
-        sb.Append("Measurement").Append(" accumulator ");
+        sb.Append("Measurement").Append(Common.AccumulatorToken);
         sb.Append('[').Append(layout.RoleName).Append(']');
         sb.Append(" mrid=").Append(csvSlot.Mrid);
 

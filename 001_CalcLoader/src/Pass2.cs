@@ -918,7 +918,7 @@ public static class Pass2
             processParameters.PointTagOwnerByTag[pointTag] = mridKey;
 
             string signalReference = Pass1.AllocateSignalReference(processParameters, device, param.SignalType);
-            string description = $"Measurement calculation{" additional-output "}{param.Name} calc={row.EMSName}:{row.CalculationMrid}";
+            string description = $"Measurement calculation{Common.AdditionalOutputToken}{param.Name} calc={row.EMSName}:{row.CalculationMrid}";
 
             // A CALC signal type is stored as DIGI; every other signal type is stored as ALOG.
             int signalTypeID = processParameters.SignalTypeIDs[param.SignalType == SignalType.CALC ? "DIGI" : "ALOG"];

@@ -155,7 +155,7 @@ public static partial class Pass3
         // Reconcile calc constant measurements orphaned by changes in which slots hold a pinned value. Every constant Mrid referenced
         // by this run is pinned in the exclusion set, since a constant measurement has no AlternateTag and so cannot be recognized as
         // one of our adapter-output measurements by GUID alone.
-        int constantOrphans = MeasurementOrphans.Reconcile(processParameters, " constant ", "constant", ReferencedConstantMrids(processParameters), orphanReports, globalWarnings);
+        int constantOrphans = MeasurementOrphans.Reconcile(processParameters, Common.ConstantToken, "constant", ReferencedConstantMrids(processParameters), orphanReports, globalWarnings);
         // The summary uses the same mode as the adapters, so Leave also leaves orphaned constants
         // in place.
         MeasurementOrphans.WriteSummary("constant", constantOrphans, mode, orphanReports);

@@ -268,7 +268,7 @@ public static class Pass4
 
         // Every mrid in the file is pinned, including lines skipped for a bad value or a
         // collision, so those are never treated as orphans.
-        int manualOrphans = MeasurementOrphans.Reconcile(processParameters, " manual-entry ", "manual entry", entries.Select(entry => entry.Mrid).ToHashSet(), orphanReports, globalWarnings);
+        int manualOrphans = MeasurementOrphans.Reconcile(processParameters, Common.ManualEntryToken, "manual entry", entries.Select(entry => entry.Mrid).ToHashSet(), orphanReports, globalWarnings);
         MeasurementOrphans.WriteSummary("manual entry", manualOrphans, processParameters.Settings.OrphanHandling, orphanReports);
 
         return reports;
@@ -310,7 +310,7 @@ public static class Pass4
 
         // A prior run's manual entry (same generation convention as a prior run's calc) is the entry's own record being refreshed, not
         // a collision to protect — Pass4's per-entry mrid lookup handles it when it arrives.
-        if (existing.Description?.Contains(" manual-entry ") == true)
+        if (existing.Description?.Contains(Common.ManualEntryToken) == true)
             return null;
 
         string source = ClassifySource(processParameters, existing);
@@ -336,11 +336,11 @@ public static class Pass4
 
         // Each marker has spaces on both sides so it matches only as a whole word in the
         // description.
-        if (description.Contains(" calc-new ")
-            || description.Contains(" calc-shared ")
-            || description.Contains(" accumulator ")
-            || description.Contains(" constant ")
-            || description.Contains(" additional-output "))
+        if (description.Contains(Common.CalcNewToken)
+            || description.Contains(Common.CalcSharedToken)
+            || description.Contains(Common.AccumulatorToken)
+            || description.Contains(Common.ConstantToken)
+            || description.Contains(Common.AdditionalOutputToken))
         {
             return "calc";
         }
