@@ -185,8 +185,8 @@ public static class Pass2
         // Line number 0 is excluded, which leaves out the synthetic singleton reports. When
         // reports share a line number, the first one gets the warning.
         Dictionary<int, Pass2RowReport> reportsByLineNumber = reports
-            .Where(print => print.LineNumber > 0)
-            .GroupBy(print => print.LineNumber)
+            .Where(report => report.LineNumber > 0)
+            .GroupBy(report => report.LineNumber)
             .ToDictionary(grouping => grouping.Key, grouping => grouping.First());
 
         // ToDictionary throws on a duplicate key, so line numbers in CalcRows must be unique.
@@ -212,9 +212,9 @@ public static class Pass2
                 action = CustomFilterAdapterOperations.Disable(processParameters.CustomFilterAdapterTable, filter);
                 isFilter = true;
             }
-            else if (processParameters.CustomActionAdapterByName.TryGetValue(adapterName, out CustomActionAdapter? action_adapter))
+            else if (processParameters.CustomActionAdapterByName.TryGetValue(adapterName, out CustomActionAdapter? actionAdapter))
             {
-                action = CustomActionAdapterOperations.Disable(processParameters.CustomActionAdapterTable, action_adapter);
+                action = CustomActionAdapterOperations.Disable(processParameters.CustomActionAdapterTable, actionAdapter);
                 isFilter = false;
             }
             else
@@ -918,7 +918,7 @@ public static class Pass2
             processParameters.PointTagOwnerByTag[pointTag] = mridKey;
 
             string signalReference = Pass1.AllocateSignalReference(processParameters, device, param.SignalType);
-            string description = $"Measurement calculation{" additional-output "}{param.Name} calc={row.EMSName}:{row.CalculationMrid}";
+            string description = $"Measurement calculation{Common.AdditionalOutputToken}{param.Name} calc={row.EMSName}:{row.CalculationMrid}";
 
             // A CALC signal type is stored as DIGI; every other signal type is stored as ALOG.
             int signalTypeID = processParameters.SignalTypeIDs[param.SignalType == SignalType.CALC ? "DIGI" : "ALOG"];
@@ -1196,13 +1196,13 @@ public static class Pass2
         foreach (CalcDefinition definition in processParameters.AllCalcDefinitions.Where(calcDefinition => calcDefinition.IsSingleton))
         {
             // Create a synthetic report so the CSV has one row per calc type.
-            string adapterName = definition.EMSNames.Count > 0 ? definition.EMSNames[0] : definition.AssemblyQualifiedTypeName;
+            string singletonName = definition.EMSNames.Count > 0 ? definition.EMSNames[0] : definition.AssemblyQualifiedTypeName;
 
             Pass2RowReport rowReport = new()
             {
                 LineNumber = 0,
-                CalculationMrid = adapterName,
-                EMSName = adapterName
+                CalculationMrid = singletonName,
+                EMSName = singletonName
             };
 
             reports.Add(rowReport);
@@ -1211,7 +1211,7 @@ public static class Pass2
 
             if (string.IsNullOrEmpty(connectionString))
             {
-                rowReport.Warnings.Add($"Singleton calc \"{adapterName}\" exposes no SingletonConnectionStringTemplate — row not written.");
+                rowReport.Warnings.Add($"Singleton calc \"{singletonName}\" exposes no SingletonConnectionStringTemplate — row not written.");
                 continue;
             }
 
@@ -1221,22 +1221,22 @@ public static class Pass2
 
             // Singleton adapters are named "CALC!" plus the cleaned name, with no Mrid token. Each
             // singleton definition therefore needs a unique name.
-            string signalReference = "CALC!" + Common.GetCleanIdentifier(adapterName);
+            string adapterName = "CALC!" + Common.GetCleanIdentifier(singletonName);
 
             TableAction action;
             bool anySuccessfulUpsert;
 
             if (definition.IsFilterAdapter)
             {
-                CustomFilterAdapterOperations.DeleteFromActionTable(processParameters.CustomActionAdapterTable, processParameters.CustomActionAdapterByName, signalReference);
+                CustomFilterAdapterOperations.DeleteFromActionTable(processParameters.CustomActionAdapterTable, processParameters.CustomActionAdapterByName, adapterName);
 
-                processParameters.CustomFilterAdapterByName.TryGetValue(signalReference, out CustomFilterAdapter? existing);
+                processParameters.CustomFilterAdapterByName.TryGetValue(adapterName, out CustomFilterAdapter? existing);
 
                 (CustomFilterAdapter? upsertResult, TableAction upsertAction) = CustomFilterAdapterOperations.GetOrCreate
                 (
                     processParameters.CustomFilterAdapterTable,
                     processParameters.NodeID,
-                    signalReference,
+                    adapterName,
                     processParameters.Settings.CalcAssemblyName,
                     definition.AssemblyQualifiedTypeName,
                     connectionString,
@@ -1248,17 +1248,17 @@ public static class Pass2
                 anySuccessfulUpsert = upsertResult is not null;
 
                 if (upsertResult is not null)
-                    processParameters.CustomFilterAdapterByName[signalReference] = upsertResult;
+                    processParameters.CustomFilterAdapterByName[adapterName] = upsertResult;
             }
             else
             {
-                processParameters.CustomActionAdapterByName.TryGetValue(signalReference, out CustomActionAdapter? existing);
+                processParameters.CustomActionAdapterByName.TryGetValue(adapterName, out CustomActionAdapter? existing);
 
                 (CustomActionAdapter? upsertResult, TableAction upsertAction) = CustomActionAdapterOperations.GetOrCreate
                 (
                     processParameters.CustomActionAdapterTable,
                     processParameters.NodeID,
-                    signalReference,
+                    adapterName,
                     processParameters.Settings.CalcAssemblyName,
                     definition.AssemblyQualifiedTypeName,
                     connectionString,
@@ -1270,22 +1270,22 @@ public static class Pass2
                 anySuccessfulUpsert = upsertResult is not null;
 
                 if (upsertResult is not null)
-                    processParameters.CustomActionAdapterByName[signalReference] = upsertResult;
+                    processParameters.CustomActionAdapterByName[adapterName] = upsertResult;
             }
 
-            rowReport.AdapterName = signalReference;
+            rowReport.AdapterName = adapterName;
             rowReport.Action = action;
 
             if (!anySuccessfulUpsert)
             {
-                rowReport.Warnings.Add($"Singleton \"{adapterName}\" upsert returned null.");
+                rowReport.Warnings.Add($"Singleton \"{singletonName}\" upsert returned null.");
             }
             else
             {
-                processParameters.WrittenAdapterNames.Add(signalReference);
+                processParameters.WrittenAdapterNames.Add(adapterName);
                 // Singletons are marked for initialization even when the upsert made no change,
                 // unlike row adapters.
-                processParameters.AdaptersRequiringInitialization.Add(signalReference);
+                processParameters.AdaptersRequiringInitialization.Add(adapterName);
             }
 
             Tally(action, ref createdCount, ref updatedCount, ref skippedCount, ref failedCount);
