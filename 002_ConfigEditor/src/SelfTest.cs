@@ -28,29 +28,29 @@ internal static class SelfTest
         // Passing the literal "none" skips the second argument, so a report path can still be
         // given without loading an application.
         string? appPath = args.Length > 2 && !string.Equals(args[2], "none", StringComparison.OrdinalIgnoreCase) ? args[2] : null;
-        string report = args.Length > 3 ? args[3] : Path.Combine(Path.GetTempPath(), "ConfigEditor.selftest.txt");
+        string reportPath = args.Length > 3 ? args[3] : Path.Combine(Path.GetTempPath(), "ConfigEditor.selftest.txt");
 
         // Empty entries and surrounding spaces are dropped, so "A; ;B;" yields just A and B.
         string[] critical = args.Length > 4 ? args[4].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : [];
         string[] paths = args.Length > 5 ? args[5].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : [];
         string[] folders = args.Length > 6 ? args[6].Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) : [];
 
-        StringBuilder sb = new();
+        StringBuilder report = new();
 
         try
         {
-            RunCore(iniDir, appPath, critical, paths, folders, sb);
+            RunCore(iniDir, appPath, critical, paths, folders, report);
         }
         catch (Exception ex)
         {
             // The exception is added to the report rather than rethrown, so a failed run still
             // leaves a report ending in FAILED.
-            sb.AppendLine().AppendLine("FAILED:").AppendLine(ex.ToString());
+            report.AppendLine().AppendLine("FAILED:").AppendLine(ex.ToString());
         }
 
         // The report is written on both success and failure; if this write throws, there is no
         // report at all.
-        File.WriteAllText(report, sb.ToString());
+        File.WriteAllText(reportPath, report.ToString());
     }
 
     private static void RunCore(string iniDir, string? appPath, string[] critical, string[] paths, string[] folders, StringBuilder report)
@@ -174,12 +174,12 @@ internal static class SelfTest
         if (enumItem is not null)
         {
             // Pick a value different from the current one
-            Array names = Enum.GetValues(enumItem.Type);
+            Array values = Enum.GetValues(enumItem.Type);
             // An item with no current value is compared against the first enum member, so a
             // different member gets chosen.
-            object current = enumItem.CurrentValue ?? names.GetValue(0)!;
+            object current = enumItem.CurrentValue ?? values.GetValue(0)!;
 
-            foreach (object candidate in names)
+            foreach (object candidate in values)
             {
                 // An enum with a single member has nothing else to pick, so the item keeps its
                 // value.
