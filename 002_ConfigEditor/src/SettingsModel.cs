@@ -274,7 +274,7 @@ public sealed partial class SettingsModel
             return lines;
 
         string section = "";
-        StringBuilder scribe = new();
+        StringBuilder description = new();
 
         foreach (string rawLine in File.ReadAllLines(path))
         {
@@ -289,7 +289,7 @@ public sealed partial class SettingsModel
             if (line.StartsWith('[') && line.EndsWith(']'))
             {
                 section = line[1..^1].Trim();
-                scribe.Clear();
+                description.Clear();
 
                 continue;
             }
@@ -302,18 +302,18 @@ public sealed partial class SettingsModel
                     section,
                     match.Groups["key"].Value,
                     match.Groups["value"].Value.Trim(),
-                    scribe.ToString().Trim(),
+                    description.ToString().Trim(),
                     match.Groups["comment"].Value.Length > 0));
 
-                scribe.Clear();
+                description.Clear();
             }
             else if (line.StartsWith(';'))
             {
                 // Consecutive comment lines join with single spaces into one description.
-                if (scribe.Length > 0)
-                    scribe.Append(' ');
+                if (description.Length > 0)
+                    description.Append(' ');
 
-                scribe.Append(line[1..].Trim());
+                description.Append(line[1..].Trim());
             }
         }
 
