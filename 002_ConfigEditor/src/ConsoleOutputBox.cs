@@ -117,9 +117,7 @@ public sealed class ConsoleOutputBox : RichTextBox
         {
             // A null theme name counts as "dark", which maps to the dark blue scheme, not the Dark
             // default of an unknown name.
-            string c = settings.ThemeColor?.Trim().ToLowerInvariant() ?? "dark";
-
-            switch (c)
+            switch (settings.ThemeColor?.Trim().ToLowerInvariant() ?? "dark")
             {
                 case "lightbluetheme":
                     m_colors = ConsoleColors.LightBlue;

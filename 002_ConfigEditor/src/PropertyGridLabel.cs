@@ -43,10 +43,8 @@ internal static class PropertyGridLabel
             // For example, a 400-pixel view at a ratio of 0.35 puts the splitter at 140 pixels.
             int width = (int)Math.Round(view.Width * ratio);
 
-            Type type = view.GetType();
-
             // MoveSplitterTo, which is what dragging the splitter calls
-            type.GetMethod("MoveSplitterTo", NonPublicInstance)
+            view.GetType().GetMethod("MoveSplitterTo", NonPublicInstance)
                 ?.Invoke(view, [width]);
         }
         catch
