@@ -22,7 +22,7 @@ public static class AdapterInitializer
         }
 
         // All unique acronyms across device subscribers
-        HashSet<string> modbusAcronyms = [.. processParams.ProcessedAcronyms];
+        HashSet<string> acronyms = [.. processParams.ProcessedAcronyms];
 
         // Add any maintained filter adapter names
         foreach (string adapterName in DeviceCSVProcessor.SingletonFilterAdapterNames)
@@ -33,7 +33,7 @@ public static class AdapterInitializer
                 continue;
 
             // This maintained filter adapter name is set to be a "custom" version on the system
-            modbusAcronyms.Add(adapterName);
+            acronyms.Add(adapterName);
         }
 
         Console.WriteLine();
@@ -107,7 +107,7 @@ public static class AdapterInitializer
                 // Send the init commands, flushing every 20 commands
                 int commandCount = 0;
 
-                foreach (string acronym in modbusAcronyms)
+                foreach (string acronym in acronyms)
                 {
                     Console.WriteLine();
                     Console.WriteLine($"    Initializing adapter: {acronym}...");
