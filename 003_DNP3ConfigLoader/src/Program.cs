@@ -136,12 +136,12 @@ internal class Program
     private static void Main()
     {
         // Protect against parallel execution per installation path
-        using Mutex sharedCacheLock = InterprocessLock.GetNamedMutex($"{AppContext.BaseDirectory}{typeof(Program).Assembly.GetName().Name}", true);
+        using Mutex instanceLock = InterprocessLock.GetNamedMutex($"{AppContext.BaseDirectory}{typeof(Program).Assembly.GetName().Name}", true);
         // A zero timeout means a second instance exits at once instead of queuing.
         bool lockAcquired;
 
         // Attempt to wait for named mutex, treat abandoned as success
-        try { lockAcquired = sharedCacheLock.WaitOne(TimeSpan.Zero); }
+        try { lockAcquired = instanceLock.WaitOne(TimeSpan.Zero); }
         catch (AbandonedMutexException) { lockAcquired = true; }
 
         // An abandoned mutex counts as acquired, so a crashed earlier run does not block every
@@ -160,7 +160,7 @@ internal class Program
         finally
         {
             // Make sure lock gets released, only on success
-            sharedCacheLock.ReleaseMutex();
+            instanceLock.ReleaseMutex();
         }
     }
 
