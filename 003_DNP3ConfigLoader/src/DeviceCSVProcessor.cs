@@ -30,14 +30,14 @@ public static class DeviceCSVProcessor
         // Process each device row
         int index = 0;
         double totalElapsedTime = 0.0D;
-        int totalPeerMappings = 0;
+        int totalTagMapRows = 0;
 
         foreach (CIMDevice deviceInfo in cimDevices)
         {
             // The stopwatch is started before the skip check, but the time for skipped rows is
             // never added, so the estimate only reflects devices that were processed.
             Stopwatch sw = Stopwatch.StartNew();
-            (string? deviceAcronym, int peerMappings) = ProcessDeviceCSVRow(processParams, deviceInfo);
+            (string? deviceAcronym, int tagMapRowCount) = ProcessDeviceCSVRow(processParams, deviceInfo);
 
             if (deviceAcronym is null)
                 continue;
@@ -45,7 +45,7 @@ public static class DeviceCSVProcessor
             sw.Stop();
             totalElapsedTime += sw.Elapsed.TotalSeconds;
 
-            totalPeerMappings += peerMappings;
+            totalTagMapRows += tagMapRowCount;
             index++;
 
             string estimatedTime;
@@ -53,10 +53,10 @@ public static class DeviceCSVProcessor
             // The estimate is time per tag-map row times the rows expected for the remaining
             // devices. For example, 30 s over 600 mappings after 3 of 10 devices gives 0.05 s × (7
             // × 200) = 70 s.
-            if (totalPeerMappings > 0)
+            if (totalTagMapRows > 0)
             {
-                double averageTimePerMapping = totalElapsedTime / totalPeerMappings;
-                double averageMappingsPerIndex = (double)totalPeerMappings / index;
+                double averageTimePerMapping = totalElapsedTime / totalTagMapRows;
+                double averageMappingsPerIndex = (double)totalTagMapRows / index;
 
                 estimatedTime = Gemstone.Units.Time.ToElapsedTimeString(averageTimePerMapping * ((rowCount - index) * averageMappingsPerIndex), 2);
             }
@@ -67,7 +67,7 @@ public static class DeviceCSVProcessor
 
             Console.WriteLine("\nProcessing complete for " + deviceAcronym + "\n");
             Console.WriteLine($"{index:N0} out of {rowCount:N0} CSV device rows processed, {(double)index / rowCount * 100.0D:F2}% complete...");
-            Console.WriteLine($"{totalPeerMappings:N0} total tag map rows processed");
+            Console.WriteLine($"{totalTagMapRows:N0} total tag map rows processed");
 
             if (rowCount - index > 0)
                 Console.WriteLine("Estimated time remaining: " + estimatedTime);
@@ -131,7 +131,7 @@ public static class DeviceCSVProcessor
         return cimDevices;
     }
 
-    private static (string? deviceAcronym, int peerMappings) ProcessDeviceCSVRow(ProcessParameters processParams, CIMDevice deviceInfo)
+    private static (string? deviceAcronym, int tagMapRowCount) ProcessDeviceCSVRow(ProcessParameters processParams, CIMDevice deviceInfo)
     {
         string cimDeviceName = deviceInfo.Name;
 
