@@ -217,7 +217,7 @@ public static class DeviceCSVProcessor
 
         // Set up XML device mapping file (runtime) - this file is written at the end, after keep/remove bookkeeping
         // and reassignment diff have recorded the complete before/after picture.
-        Dictionary<(string Source, int Index), int> priorBySourceIndex = MappingDiff.ReadExisting(mappingFile, processParams.Warnings);
+        Dictionary<(string MapType, int DNPIndex), int> previousMappings = MappingDiff.ReadExisting(mappingFile, processParams.Warnings);
 
         // Process points from tag map CSV
         string tagMapPath = deviceInfo.TagMapFileName;
@@ -313,7 +313,7 @@ public static class DeviceCSVProcessor
         // The comparison runs after the sections are complete and before the mapping file is
         // overwritten. The returned count is the number of tag-map rows, including any that were
         // rejected.
-        processParams.Reassignments.AddRange(MappingDiff.Compare(deviceAcronym, priorBySourceIndex, mapSections));
+        processParams.Reassignments.AddRange(MappingDiff.Compare(deviceAcronym, previousMappings, mapSections));
 
         string mappingFileText = processParams.MappingTemplate.Replace("{MapSections}", mapSectionsString.ToString());
         File.WriteAllText(mappingFile, mappingFileText);
