@@ -494,7 +494,7 @@ public static class DeviceCSVProcessor
             string lowIntermediatePointTag = pointTag + "!LOW";
             string highIntermediatePointTag = pointTag + "!HIGH";
             string lowIntermediateSignalReference = deviceRecord.Acronym + "." + pointTag + "-CV1";
-            string highIntermediateSignalReference2 = deviceRecord.Acronym + "." + pointTag + "-CV2";
+            string highIntermediateSignalReference = deviceRecord.Acronym + "." + pointTag + "-CV2";
 
             firstIntermediateMeasurement = UpsertIntermediateMeasurement(
                 processParams,
@@ -509,7 +509,7 @@ public static class DeviceCSVProcessor
                 deviceRecord,
                 highIntermediatePointTag,
                 tagAlternateTag + "!HIGH",
-                highIntermediateSignalReference2,
+                highIntermediateSignalReference,
                 $"{deviceRecord.Name} second intermediate {mapType} (high bit) of concatenated measurement for {pointTag}, DNP3 index: {dnp3Index + 1}");
 
             // The destination carries the FlagsDestination marker. Its source and destination
