@@ -158,11 +158,11 @@ public static class CIMExportProcessor
                         if (!skippedTelemetryTypes.Add(cimTelemetryType))
                             continue;
 
-                        string rowIdentifier =
+                        string unsupportedTypeWarning =
                             $"CIM rows with unsupported Telemetry Type \"{cimTelemetryType}\" are not mapped -- " +
                             $"first seen on device \"{cimDevice.Name}\", tag \"{pointRow.GetValueOrDefault("Output name Slow", "")}\"";
 
-                        processParams.Warnings.Add(rowIdentifier);
+                        processParams.Warnings.Add(unsupportedTypeWarning);
                         continue;
                 }
 
