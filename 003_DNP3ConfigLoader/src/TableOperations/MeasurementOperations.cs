@@ -387,7 +387,7 @@ public static partial class MeasurementOperations
         Dictionary<string, Measurement> byDeviceAndPointTag, Dictionary<int, List<Measurement>> byDeviceID,
         HashSet<string> keptPointTags, int deviceID, int signalTypeID, string signalType, OrphanHandlingMode mode)
     {
-        List<Measurement> toDelete = [];
+        List<Measurement> unreferenced = [];
 
         if (!byDeviceID.TryGetValue(deviceID, out List<Measurement>? deviceMeasurements))
         {
@@ -402,10 +402,10 @@ public static partial class MeasurementOperations
             if (record.SignalTypeID != signalTypeID || record.PointID <= 0 || string.IsNullOrEmpty(record.PointTag) || keptPointTags.Contains(record.PointTag))
                 continue;
 
-            toDelete.Add(record);
+            unreferenced.Add(record);
         }
 
-        if (toDelete.Count == 0)
+        if (unreferenced.Count == 0)
         {
             Console.WriteLine("        Done! No unreferenced " + signalType + " measurements found");
             return [];
@@ -414,25 +414,25 @@ public static partial class MeasurementOperations
         switch (mode)
         {
             case OrphanHandlingMode.Leave:
-                Console.WriteLine($"        NOTICE: {toDelete.Count:N0} unreferenced {signalType} measurements found - left in place (OrphanHandling=Leave)");
+                Console.WriteLine($"        NOTICE: {unreferenced.Count:N0} unreferenced {signalType} measurements found - left in place (OrphanHandling=Leave)");
                 // Leave changes nothing but still reports each orphan so callers can count them.
-                return toDelete.Select(measurement => (measurement, TableAction.Orphaned)).ToList();
+                return unreferenced.Select(measurement => (measurement, TableAction.Orphaned)).ToList();
 
             case OrphanHandlingMode.Disable:
-                foreach (Measurement measurement in toDelete)
+                foreach (Measurement measurement in unreferenced)
                 {
                     measurement.Enabled = false;
                     measurementOps.UpdateRecord(measurement);
                 }
 
-                Console.WriteLine($"        Done! Disabled {toDelete.Count:N0} unreferenced {signalType} measurements");
-                return toDelete.Select(measurement => (measurement, TableAction.Disabled)).ToList();
+                Console.WriteLine($"        Done! Disabled {unreferenced.Count:N0} unreferenced {signalType} measurements");
+                return unreferenced.Select(measurement => (measurement, TableAction.Disabled)).ToList();
 
             case OrphanHandlingMode.Delete:
                 // Delete from the database first, then purge the lookup caches.
-                DeleteBySignalID(connection, toDelete);
+                DeleteBySignalID(connection, unreferenced);
 
-                foreach (Measurement measurement in toDelete)
+                foreach (Measurement measurement in unreferenced)
                 {
                     // The per-device list is not purged, so a later call for the same device and
                     // signal type would find these records again.
@@ -445,8 +445,8 @@ public static partial class MeasurementOperations
                         byDeviceAndPointTag.Remove(ProcessParameters.MeasurementKey(measurement.DeviceID.Value, measurement.PointTag));
                 }
 
-                Console.WriteLine($"        Done! Removed {toDelete.Count:N0} unreferenced {signalType} measurements");
-                return toDelete.Select(measurement => (measurement, TableAction.Deleted)).ToList();
+                Console.WriteLine($"        Done! Removed {unreferenced.Count:N0} unreferenced {signalType} measurements");
+                return unreferenced.Select(measurement => (measurement, TableAction.Deleted)).ToList();
 
             default:
                 throw new ArgumentOutOfRangeException(nameof(mode), mode, "Unhandled orphan handling mode.");
