@@ -87,7 +87,7 @@ public static class MappingDiff {
                         PreviousPointID = previousPointID,
                         CurrentPointID = currentPointID,
                         PointTag = mapping.Measurement.PointTag,
-                        Kind = "IndexReowned",
+                        Kind = ReassignmentKind.IndexReowned,
                     });
                 }
 
@@ -104,7 +104,7 @@ public static class MappingDiff {
                     PreviousPointID = currentPointID,
                     CurrentPointID = currentPointID,
                     PointTag = mapping.Measurement.PointTag,
-                    Kind = "IndexMoved",
+                    Kind = ReassignmentKind.IndexMoved,
                     PreviousDNPIndex = previousSlot.DNPIndex,
                 });
 
@@ -119,7 +119,7 @@ public static class MappingDiff {
                 PreviousPointID = 0,
                 CurrentPointID = currentPointID,
                 PointTag = mapping.Measurement.PointTag,
-                Kind = "Added",
+                Kind = ReassignmentKind.Added,
             });
         }
 
@@ -138,7 +138,7 @@ public static class MappingDiff {
                 PreviousPointID = item.Value,
                 CurrentPointID = 0,
                 PointTag = string.Empty,
-                Kind = "Removed",
+                Kind = ReassignmentKind.Removed,
             });
         }
 

@@ -124,7 +124,7 @@ public static class RunReport
         // spans two signals come first. Within each kind, rows are ordered by device, then map
         // type (both case-insensitive), then by ascending DNP3 index.
         foreach (MappingReassignment reassignment in processParams.Reassignments
-            .OrderBy(reassignment => reassignment.Kind == "IndexReowned" ? 0 : 1)
+            .OrderBy(reassignment => reassignment.Kind == ReassignmentKind.IndexReowned ? 0 : 1)
             .ThenBy(reassignment => reassignment.DeviceAcronym, StringComparer.OrdinalIgnoreCase)
             .ThenBy(reassignment => reassignment.MapType, StringComparer.OrdinalIgnoreCase)
             .ThenBy(reassignment => reassignment.DNPIndex))
@@ -205,8 +205,8 @@ public static class RunReport
         int measurementsDeleted = processParams.MeasurementActions.Count(entry => entry.Action == TableOperations.TableAction.Deleted);
         int measurementsOrphaned = processParams.MeasurementActions.Count(entry => entry.Action == TableOperations.TableAction.Orphaned);
         // These kind strings must match the values compared in the sort in WriteReassignmentsCSV.
-        int indexesReowned = processParams.Reassignments.Count(reassignment => reassignment.Kind == "IndexReowned");
-        int indexesMoved = processParams.Reassignments.Count(reassignment => reassignment.Kind == "IndexMoved");
+        int indexesReowned = processParams.Reassignments.Count(reassignment => reassignment.Kind == ReassignmentKind.IndexReowned);
+        int indexesMoved = processParams.Reassignments.Count(reassignment => reassignment.Kind == ReassignmentKind.IndexMoved);
 
         Console.WriteLine();
         Console.WriteLine("Run summary:");
