@@ -77,7 +77,7 @@ public static class DeviceCSVProcessor
 
             // The acronym is only recorded after a device has been fully processed; the caller
             // sees the adapter names from ProcessTagMapCSVRow in the same set.
-            processParams.ProcessedAcronyms.Add(deviceAcronym!);
+            processParams.ProcessedAcronyms.Add(deviceAcronym);
         }
     }
 

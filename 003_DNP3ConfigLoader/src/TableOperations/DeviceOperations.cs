@@ -24,7 +24,6 @@ public static class DeviceOperations
         foreach (Device record in deviceOps
                      .QueryRecordsWhere("ProtocolID = {0}", dnp3ProtocolID)
                      .Where(record => record is not null && !string.IsNullOrEmpty(record.Acronym))
-                     .Select(record => record)
                      .OrderBy(device => device.ID))
         {
             // Because rows arrive in ascending ID order, the first one stored for an acronym is
