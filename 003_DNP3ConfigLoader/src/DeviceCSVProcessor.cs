@@ -30,14 +30,14 @@ public static class DeviceCSVProcessor
         // Process each device row
         int index = 0;
         double totalElapsedTime = 0.0D;
-        int totalPeerMappings = 0;
+        int totalTagMapRows = 0;
 
         foreach (CIMDevice deviceInfo in cimDevices)
         {
             // The stopwatch is started before the skip check, but the time for skipped rows is
             // never added, so the estimate only reflects devices that were processed.
             Stopwatch sw = Stopwatch.StartNew();
-            (string? deviceAcronym, int peerMappings) = ProcessDeviceCSVRow(processParams, deviceInfo);
+            (string? deviceAcronym, int tagMapRowCount) = ProcessDeviceCSVRow(processParams, deviceInfo);
 
             if (deviceAcronym is null)
                 continue;
@@ -45,7 +45,7 @@ public static class DeviceCSVProcessor
             sw.Stop();
             totalElapsedTime += sw.Elapsed.TotalSeconds;
 
-            totalPeerMappings += peerMappings;
+            totalTagMapRows += tagMapRowCount;
             index++;
 
             string estimatedTime;
@@ -53,10 +53,10 @@ public static class DeviceCSVProcessor
             // The estimate is time per tag-map row times the rows expected for the remaining
             // devices. For example, 30 s over 600 mappings after 3 of 10 devices gives 0.05 s × (7
             // × 200) = 70 s.
-            if (totalPeerMappings > 0)
+            if (totalTagMapRows > 0)
             {
-                double averageTimePerMapping = totalElapsedTime / totalPeerMappings;
-                double averageMappingsPerIndex = (double)totalPeerMappings / index;
+                double averageTimePerMapping = totalElapsedTime / totalTagMapRows;
+                double averageMappingsPerIndex = (double)totalTagMapRows / index;
 
                 estimatedTime = Gemstone.Units.Time.ToElapsedTimeString(averageTimePerMapping * ((rowCount - index) * averageMappingsPerIndex), 2);
             }
@@ -67,7 +67,7 @@ public static class DeviceCSVProcessor
 
             Console.WriteLine("\nProcessing complete for " + deviceAcronym + "\n");
             Console.WriteLine($"{index:N0} out of {rowCount:N0} CSV device rows processed, {(double)index / rowCount * 100.0D:F2}% complete...");
-            Console.WriteLine($"{totalPeerMappings:N0} total tag map rows processed");
+            Console.WriteLine($"{totalTagMapRows:N0} total tag map rows processed");
 
             if (rowCount - index > 0)
                 Console.WriteLine("Estimated time remaining: " + estimatedTime);
@@ -77,7 +77,7 @@ public static class DeviceCSVProcessor
 
             // The acronym is only recorded after a device has been fully processed; the caller
             // sees the adapter names from ProcessTagMapCSVRow in the same set.
-            processParams.ProcessedAcronyms.Add(deviceAcronym!);
+            processParams.ProcessedAcronyms.Add(deviceAcronym);
         }
     }
 
@@ -131,7 +131,7 @@ public static class DeviceCSVProcessor
         return cimDevices;
     }
 
-    private static (string? deviceAcronym, int peerMappings) ProcessDeviceCSVRow(ProcessParameters processParams, CIMDevice deviceInfo)
+    private static (string? deviceAcronym, int tagMapRowCount) ProcessDeviceCSVRow(ProcessParameters processParams, CIMDevice deviceInfo)
     {
         string cimDeviceName = deviceInfo.Name;
 
@@ -217,7 +217,7 @@ public static class DeviceCSVProcessor
 
         // Set up XML device mapping file (runtime) - this file is written at the end, after keep/remove bookkeeping
         // and reassignment diff have recorded the complete before/after picture.
-        Dictionary<(string Source, int Index), int> priorBySourceIndex = MappingDiff.ReadExisting(mappingFile, processParams.Warnings);
+        Dictionary<(string MapType, int DNPIndex), int> previousMappings = MappingDiff.ReadExisting(mappingFile, processParams.Warnings);
 
         // Process points from tag map CSV
         string tagMapPath = deviceInfo.TagMapFileName;
@@ -313,7 +313,7 @@ public static class DeviceCSVProcessor
         // The comparison runs after the sections are complete and before the mapping file is
         // overwritten. The returned count is the number of tag-map rows, including any that were
         // rejected.
-        processParams.Reassignments.AddRange(MappingDiff.Compare(deviceAcronym, priorBySourceIndex, mapSections));
+        processParams.Reassignments.AddRange(MappingDiff.Compare(deviceAcronym, previousMappings, mapSections));
 
         string mappingFileText = processParams.MappingTemplate.Replace("{MapSections}", mapSectionsString.ToString());
         File.WriteAllText(mappingFile, mappingFileText);
@@ -494,7 +494,7 @@ public static class DeviceCSVProcessor
             string lowIntermediatePointTag = pointTag + "!LOW";
             string highIntermediatePointTag = pointTag + "!HIGH";
             string lowIntermediateSignalReference = deviceRecord.Acronym + "." + pointTag + "-CV1";
-            string highIntermediateSignalReference2 = deviceRecord.Acronym + "." + pointTag + "-CV2";
+            string highIntermediateSignalReference = deviceRecord.Acronym + "." + pointTag + "-CV2";
 
             firstIntermediateMeasurement = UpsertIntermediateMeasurement(
                 processParams,
@@ -509,7 +509,7 @@ public static class DeviceCSVProcessor
                 deviceRecord,
                 highIntermediatePointTag,
                 tagAlternateTag + "!HIGH",
-                highIntermediateSignalReference2,
+                highIntermediateSignalReference,
                 $"{deviceRecord.Name} second intermediate {mapType} (high bit) of concatenated measurement for {pointTag}, DNP3 index: {dnp3Index + 1}");
 
             // The destination carries the FlagsDestination marker. Its source and destination
