@@ -259,15 +259,15 @@ namespace ICCPAdapters
 
                 // Splitting on ':' must give exactly two parts, so a tag name or domain that
                 // contains a colon is rejected.
-                string[] configMode = alternateTagMatch.Groups["config"].Value.Split(':');
+                string[] configParts = alternateTagMatch.Groups["config"].Value.Split(':');
 
-                if (configMode.Length != 2)
+                if (configParts.Length != 2)
                 {
                     LogMessage(MessageLevel.Warning, $@"Alternate tag ""{alternateTag}"" is not in the expected ICCP format of ""ICCP{{TagName:DataType}}"" or ""ICCP{{Domain/TagName:DataType}}"".");
                     continue;
                 }
 
-                string dataType = configMode[1].Trim();
+                string dataType = configParts[1].Trim();
 
                 // The data type name is matched without regard to case, so "FLOAT" and "float"
                 // parse to the same DataType.
@@ -277,7 +277,7 @@ namespace ICCPAdapters
                     continue;
                 }
 
-                string[] configPath = configMode[0].Trim().Split('/');
+                string[] configPath = configParts[0].Trim().Split('/');
 
                 // Only "TagName" or "Domain/TagName" are accepted; a path with more than one '/'
                 // is rejected.
