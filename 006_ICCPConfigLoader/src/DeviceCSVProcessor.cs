@@ -313,9 +313,9 @@ public static class DeviceCSVProcessor
         }
 
         // First four chars derive the signal type; anything outside Real/Stat/Disc is a setup error
-        string mapTypeChar = dataType.Length >= 4 ? dataType[..4] : dataType;
+        string mapTypePrefix = dataType.Length >= 4 ? dataType[..4] : dataType;
 
-        if (!s_mapTypes.TryGetValue(mapTypeChar, out string? mapType))
+        if (!s_mapTypes.TryGetValue(mapTypePrefix, out string? mapType))
             throw new Exception($"Invalid ICCP data type \"{dataType}\" defined for \"{csvDataType}\" in DataTypeMap setting");
 
         string mapIndex;
