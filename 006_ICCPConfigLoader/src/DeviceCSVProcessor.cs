@@ -218,9 +218,9 @@ public static class DeviceCSVProcessor
         if (!File.Exists(tagMapPath))
             return rows;
 
-        using StreamReader headerReader = new StreamReader(tagMapPath);
+        using StreamReader reader = new StreamReader(tagMapPath);
 
-        string? csvHeaders = headerReader.ReadLine();
+        string? csvHeaders = reader.ReadLine();
 
         // Without a header row there are no columns to map, so treat the file as empty
         if (csvHeaders == null)
@@ -230,7 +230,7 @@ public static class DeviceCSVProcessor
 
         while (true)
         {
-            string? csvRow = headerReader.ReadLine();
+            string? csvRow = reader.ReadLine();
 
             if (csvRow == null)
                 break;
