@@ -140,7 +140,7 @@ public static class DeviceCSVProcessor
 
             // The loop only runs when count is at least 1, so the percentage never divides by
             // zero.
-            Console.WriteLine($"         >> Processed {rowCount:N0} of {count:N0} ICCP measurement definitions, {(double)rowCount / (double)count * 100.0D:F2}% complete...");
+            Console.WriteLine($"         >> Processed {rowCount:N0} of {count:N0} ICCP measurement definitions, {(double)rowCount / count * 100.0D:F2}% complete...");
 
             // The remaining-time estimate prints at most every 30 s, and only on a 2-second
             // progress tick.
