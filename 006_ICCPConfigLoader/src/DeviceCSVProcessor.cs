@@ -140,7 +140,7 @@ public static class DeviceCSVProcessor
 
             // The loop only runs when count is at least 1, so the percentage never divides by
             // zero.
-            Console.WriteLine($"         >> Processed {rowCount:N0} of {count:N0} ICCP measurement definitions, {(double)rowCount / (double)count * 100.0D:F2}% complete...");
+            Console.WriteLine($"         >> Processed {rowCount:N0} of {count:N0} ICCP measurement definitions, {(double)rowCount / count * 100.0D:F2}% complete...");
 
             // The remaining-time estimate prints at most every 30 s, and only on a 2-second
             // progress tick.
@@ -218,9 +218,9 @@ public static class DeviceCSVProcessor
         if (!File.Exists(tagMapPath))
             return rows;
 
-        using StreamReader headerReader = new StreamReader(tagMapPath);
+        using StreamReader reader = new StreamReader(tagMapPath);
 
-        string? csvHeaders = headerReader.ReadLine();
+        string? csvHeaders = reader.ReadLine();
 
         // Without a header row there are no columns to map, so treat the file as empty
         if (csvHeaders == null)
@@ -230,7 +230,7 @@ public static class DeviceCSVProcessor
 
         while (true)
         {
-            string? csvRow = headerReader.ReadLine();
+            string? csvRow = reader.ReadLine();
 
             if (csvRow == null)
                 break;
@@ -313,9 +313,9 @@ public static class DeviceCSVProcessor
         }
 
         // First four chars derive the signal type; anything outside Real/Stat/Disc is a setup error
-        string mapTypeChar = dataType.Length >= 4 ? dataType[..4] : dataType;
+        string mapTypePrefix = dataType.Length >= 4 ? dataType[..4] : dataType;
 
-        if (!s_mapTypes.TryGetValue(mapTypeChar, out string? mapType))
+        if (!s_mapTypes.TryGetValue(mapTypePrefix, out string? mapType))
             throw new Exception($"Invalid ICCP data type \"{dataType}\" defined for \"{csvDataType}\" in DataTypeMap setting");
 
         string mapIndex;
