@@ -236,11 +236,11 @@ public static class AdapterInitializer
                     if (m_connected)
                         continue;
 
-                    string detail = line.Trim().ToLowerInvariant();
+                    string normalizedLine = line.Trim().ToLowerInvariant();
 
                     // Keywords are matched against the trimmed, lower-cased line, so they need to
                     // be given in lower case to match.
-                    if (!detail.Contains("connect") && m_outputKeywords?.Any(keyword => detail.Contains(keyword)) != true)
+                    if (!normalizedLine.Contains("connect") && m_outputKeywords?.Any(keyword => normalizedLine.Contains(keyword)) != true)
                         continue;
 
                     // The lock keeps echoed lines from the two readers and the command writes from
@@ -253,7 +253,7 @@ public static class AdapterInitializer
 
                     // Any echoed line containing "connected" sets the flag, including one that
                     // only matched a keyword, unless it reports a disconnection.
-                    if (detail.Contains("connected") && !detail.Contains("disconnected") && !detail.Contains("not connected"))
+                    if (normalizedLine.Contains("connected") && !normalizedLine.Contains("disconnected") && !normalizedLine.Contains("not connected"))
                         m_connected = true;
                 }
             }
