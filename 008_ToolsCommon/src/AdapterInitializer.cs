@@ -85,8 +85,8 @@ public static class AdapterInitializer
             ConsoleSession session = new(outputKeywords);
             // Both pipes are drained on background threads so a full output or error buffer cannot
             // block the console, and the threads cannot keep the tool alive.
-            Thread? outputThread = new(() => session.ReadOutput(process.StandardOutput, Console.Out)) { IsBackground = true };
-            Thread? errorThread = new(() => session.ReadOutput(process.StandardError, Console.Error)) { IsBackground = true };
+            Thread outputThread = new(() => session.ReadOutput(process.StandardOutput, Console.Out)) { IsBackground = true };
+            Thread errorThread = new(() => session.ReadOutput(process.StandardError, Console.Error)) { IsBackground = true };
             outputThread.Start();
             errorThread.Start();
 
