@@ -85,8 +85,8 @@ public static class AdapterInitializer
             ConsoleSession session = new(outputKeywords);
             // Both pipes are drained on background threads so a full output or error buffer cannot
             // block the console, and the threads cannot keep the tool alive.
-            Thread? outputThread = new(() => session.ReadOutput(process.StandardOutput, Console.Out)) { IsBackground = true };
-            Thread? errorThread = new(() => session.ReadOutput(process.StandardError, Console.Error)) { IsBackground = true };
+            Thread outputThread = new(() => session.ReadOutput(process.StandardOutput, Console.Out)) { IsBackground = true };
+            Thread errorThread = new(() => session.ReadOutput(process.StandardError, Console.Error)) { IsBackground = true };
             outputThread.Start();
             errorThread.Start();
 
@@ -236,11 +236,11 @@ public static class AdapterInitializer
                     if (m_connected)
                         continue;
 
-                    string detail = line.Trim().ToLowerInvariant();
+                    string normalizedLine = line.Trim().ToLowerInvariant();
 
                     // Keywords are matched against the trimmed, lower-cased line, so they need to
                     // be given in lower case to match.
-                    if (!detail.Contains("connect") && m_outputKeywords?.Any(keyword => detail.Contains(keyword)) != true)
+                    if (!normalizedLine.Contains("connect") && m_outputKeywords?.Any(keyword => normalizedLine.Contains(keyword)) != true)
                         continue;
 
                     // The lock keeps echoed lines from the two readers and the command writes from
@@ -253,7 +253,7 @@ public static class AdapterInitializer
 
                     // Any echoed line containing "connected" sets the flag, including one that
                     // only matched a keyword, unless it reports a disconnection.
-                    if (detail.Contains("connected") && !detail.Contains("disconnected") && !detail.Contains("not connected"))
+                    if (normalizedLine.Contains("connected") && !normalizedLine.Contains("disconnected") && !normalizedLine.Contains("not connected"))
                         m_connected = true;
                 }
             }
