@@ -161,7 +161,7 @@ namespace JalbeTec
 
                     // A nonzero native result leaves Initialized false and the timer stopped, so a
                     // later call may retry.
-                    if (result != 0)
+                    if (result != Constants.SdSuccess)
                         return false;
 
                     // Interval is set before Start; the service handler also uses it as its lock
