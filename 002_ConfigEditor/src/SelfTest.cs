@@ -199,8 +199,7 @@ internal static class SelfTest
             report.AppendLine($"Edited string {stringItem.SectionKey} -> {stringItem.CurrentValue}");
         }
 
-        // Save through the settings writer, without the .bak (not wanted for a
-        // throwaway temp copy)
+        // Save through the settings writer, each description kept on one line
         SettingsWriter.Save(edited, edited.Items,
             INIConfigurationExtensions.INIGenerationOption.OrderSectionsByNameNGrouping | INIConfigurationExtensions.INIGenerationOption.OrderKeysByName, false);
 
