@@ -60,11 +60,11 @@ public class Settings : IDefineSettings, IHostDatabaseSettings, IHostServiceSett
         s_section.InitializeAdapters = (true, "Determines if adapters created or updated by this run are re-initialized in the running host service after the load -- without this a changed adapter keeps running its previous configuration, and the constant and manual-entry publishers keep publishing their previous values, until the service is restarted");
         // The delay follows each flushed batch, so the total added wait grows with the number of
         // batches sent.
-        s_section.CommandDelayMilliseconds = (500, "Delay, in milliseconds, applied after each batch of host console commands is flushed");
-        s_section.ProcessTimeoutMilliseconds = (5000, "Time, in milliseconds, to wait for the host console application to exit once commands are sent");
+        s_section.CommandDelayMilliseconds = (AdapterInitializer.DefaultCommandDelayMilliseconds, "Delay, in milliseconds, applied after each batch of host console commands is flushed");
+        s_section.ProcessTimeoutMilliseconds = (AdapterInitializer.DefaultProcessTimeoutMilliseconds, "Time, in milliseconds, to wait for the host console application to exit once commands are sent");
         // Kept well above ProcessTimeoutMilliseconds by default (30000 vs 5000) because it bounds
         // one command, while the process timeout bounds the console's exit after sending.
-        s_section.CommandTimeoutMilliseconds = (30000, "Time, in milliseconds, any single command sent to the host console application may take before the console is treated as no longer accepting input -- guards against a stalled console blocking the loader indefinitely at the end of a run");
+        s_section.CommandTimeoutMilliseconds = (AdapterInitializer.DefaultCommandTimeoutMilliseconds, "Time, in milliseconds, any single command sent to the host console application may take before the console is treated as no longer accepting input -- guards against a stalled console blocking the loader indefinitely at the end of a run");
         s_section.ConnectionString = ("", "Host service database connection string override -- leave blank to use host service configuration");
         s_section.DataProviderString = ("", "Host service database data provider string override -- leave blank to use host service configuration");
         s_section.CalcCSVFilePath = ("Calc_config_from_CIM.csv", "Path to the CIM calc configuration CSV file");
