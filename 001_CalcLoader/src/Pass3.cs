@@ -170,8 +170,8 @@ public static partial class Pass3
 
         // Slots with a null or empty Mrid are dropped, so an empty string never enters the pinned
         // set.
-        foreach (string mrid in from CalcRow row in processParameters.CalcRows
-                                from CalcSlot slot in row.PopulatedSlots
+        foreach (string mrid in from row in processParameters.CalcRows
+                                from slot in row.PopulatedSlots
                                 where slot.IsConstant && !string.IsNullOrEmpty(slot.Mrid)
                                 select slot.Mrid)
         {
