@@ -272,10 +272,10 @@ public static class MeasurementOperations
         {
             while (reader.Read())
             {
-                string? mrid = reader[0] as string;
+                string? compositeID = reader[0] as string;
 
-                if (!string.IsNullOrEmpty(mrid))
-                    target.Add(mrid);
+                if (!string.IsNullOrEmpty(compositeID))
+                    target.Add(compositeID);
             }
         }
     }
